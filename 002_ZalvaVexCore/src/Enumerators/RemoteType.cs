@@ -1,0 +1,8 @@
+namespace ZalvaVex.Core.Enumerators
+{
+    public enum RemoteType
+    {
+        None,
+        Xbox
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+using ZalvaVex.Core.Models;
+
+namespace ZalvaVex.Core.Helpers
+{
+    public class UpdateAttribute : Attribute
+    {
+
+    }
+}

@@ -1,0 +1,10 @@
+namespace ZalvaVex.Core.Models
+{
+    public enum ObjectType
+    {
+        Folder,
+        File,
+        CloudFolder,
+        CloudFile
+    }
+}
