@@ -652,7 +652,7 @@ namespace ZalvaVex.Core
                                 
 
                                 //We should make sure we're looking at the tokentype we want to see
-                                if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "FileVersion")
+                                if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "FileVersion")
                                 {
 
                                     isUsaiFile = true;
@@ -757,17 +757,17 @@ namespace ZalvaVex.Core
                     {
 
                         //We should make sure we're looking at the tokentype we want to see
-                        if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "PlayNumber")
+                        if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "PlayNumber")
                         {
                             p = new Play();
 
                             p.PlayNumber = Convert.ToInt32(reader.ReadAsString());
                         }
-                        if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "PlayName")
+                        if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "PlayName")
                         {
                             p.PlayName = reader.ReadAsString();
                         }
-                        if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "Views")
+                        if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "Views")
                         {
 
                             MediaObjectLegacy mtTemp = null;
@@ -781,22 +781,22 @@ namespace ZalvaVex.Core
 
                                 }
 
-                                if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "Source")
+                                if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "Source")
                                 {
                                     mtTemp.Source = GetCrossPlatFormFilePath(reader.ReadAsString(), tempoPath);
                                 }
 
-                                if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "StartPosition")
+                                if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "StartPosition")
                                 {
                                     mtTemp.StartPosition = Convert.ToInt32(reader.ReadAsString());
                                 }
 
-                                if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "Camera")
+                                if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "Camera")
                                 {
                                     mtTemp.Camera = reader.ReadAsString();
                                 }
 
-                                if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "Duration")
+                                if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "Duration")
                                 {
                                     int dur = Convert.ToInt32(reader.ReadAsString());
                                     if (dur == 0)
@@ -836,11 +836,11 @@ namespace ZalvaVex.Core
                             }
                         }
 
-                        if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "PlayData")
+                        if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "PlayData")
                         {
                             while (reader.Read())
                             {
-                                if (reader.TokenType == JsonToken.String)
+                                if (reader.TokenType == JsonToken.PropertyName)
                                 {
                                     string key = reader.Value.ToString();
                                     reader.Read();
@@ -879,17 +879,17 @@ namespace ZalvaVex.Core
                     {
 
                         //We should make sure we're looking at the tokentype we want to see
-                        if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "PlayNumber")
+                        if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "PlayNumber")
                         {
                             p = new Play();
 
                             p.PlayNumber = Convert.ToInt32(reader.ReadAsString());
                         }
-                        if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "PlayName")
+                        if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "PlayName")
                         {
                             p.PlayName = reader.ReadAsString();
                         }
-                        if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "Views")
+                        if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "Views")
                         {
 
                             TempoMediaObject mtTemp = null;
@@ -903,22 +903,22 @@ namespace ZalvaVex.Core
 
                                 }
 
-                                if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "Source")
+                                if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "Source")
                                 {
                                     mtTemp.Source = GetCrossPlatFormFilePath(reader.ReadAsString(), tempoPath);
                                 }
 
-                                if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "InPoint")
+                                if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "InPoint")
                                 {
                                     mtTemp.InPoint = Convert.ToDouble(reader.ReadAsString());
                                 }
 
-                                if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "Camera")
+                                if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "Camera")
                                 {
                                     mtTemp.Camera = reader.ReadAsString();
                                 }
 
-                                if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "OutPoint")
+                                if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "OutPoint")
                                 {
                                     mtTemp.OutPoint = Convert.ToDouble(reader.ReadAsString());
                                 }
@@ -940,11 +940,11 @@ namespace ZalvaVex.Core
                             }
                         }
 
-                        if (reader.TokenType == JsonToken.String && reader.Value.ToString() == "PlayData")
+                        if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "PlayData")
                         {
                             while (reader.Read())
                             {
-                                if (reader.TokenType == JsonToken.String)
+                                if (reader.TokenType == JsonToken.PropertyName)
                                 {
                                     string key = reader.Value.ToString();
                                     reader.Read();

@@ -23,6 +23,24 @@ namespace ZalvaVex.Core.Enumerators
         EndCurrentPlay,
         UpdateInPoint,
         UpdateOutPoint,
-        ToggleCreateEvents
+        ToggleCreateEvents,
+        MoveForwardTwelve,
+        MoveForwardOne,
+        NoContext,
+        MoveBackwardsTwelve,
+        MoveBackwardsOne,
+        MoveBackwards,
+        MoveForwards,
+        NextGotoPoint,
+        NextKeyframe,
+        PreviousGotoPoint,
+        PreviousKeyframe,
+        DecreaseAngle30,
+        IncreaseAngle30,
+        ToggleAngle,
+        GotoMarker,
+        PreviousMarker,
+        NextMarker,
+        JoystickCalibration
     }
 }

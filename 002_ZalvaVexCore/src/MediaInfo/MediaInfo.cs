@@ -65,7 +65,10 @@ namespace ZalvaVex.Core.MediaInfo
                 var template = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
                     ? WinInformTemplate
                     : MacInformTemplate;
-                var arguments = $@"--Inform=""{template}"" ""{EscapeArgument(fileName)}""";
+                // The command line reads one section inline; a template file holds one a line.
+                var templateFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zalvavex-inform.txt");
+                System.IO.File.WriteAllText(templateFile, template.Replace("Audio;", "\nAudio;"));
+                var arguments = $@"--Inform=""file://{templateFile}"" ""{EscapeArgument(fileName)}""";
 
 
                 var process = new Process

@@ -36,7 +36,7 @@ namespace ZalvaVex.Core.Models
       try
       {
         string uri = "https://fileshare-api.example/api/NewFileShare";
-        var content = new StringContent(JsonConvert.SerializeObject(this), Encoding.UTF8, "application/json");
+        var content = new StringContent(JsonConvert.SerializeObject(this), System.Text.Encoding.UTF8, "application/json");
         HttpResponseMessage response = await client.PostAsync(uri, content);
         if(!response.IsSuccessStatusCode)
         {
@@ -55,7 +55,7 @@ namespace ZalvaVex.Core.Models
       try
       {
         string uri = "https://fileshare-api.example/api/UpdateFileShare";
-        var content = new StringContent(JsonConvert.SerializeObject(this), Encoding.UTF8, "application/json");
+        var content = new StringContent(JsonConvert.SerializeObject(this), System.Text.Encoding.UTF8, "application/json");
         HttpResponseMessage response = await client.PutAsync(uri, content);
         if (!response.IsSuccessStatusCode)
         {
