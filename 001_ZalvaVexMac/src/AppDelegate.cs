@@ -7,8 +7,6 @@
 using AppKit;
 using Foundation;
 using Microsoft.Identity.Client;
-using ZalvaVex.WPF;
-using ZalvaVexCore.Config;
 
 namespace ZalvaVex.Mac
 {

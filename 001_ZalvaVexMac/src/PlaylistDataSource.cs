@@ -5,7 +5,6 @@ using AppKit;
 using ZalvaVex.Core.Enumerators;
 using ZalvaVex.Core.Models;
 using ZalvaVex.Mac.Events;
-using ZalvaVex.Mac.Extensions;
 using ZalvaVex.Mac.Models;
 using Foundation;
 using NLog;
@@ -135,7 +134,7 @@ namespace ZalvaVex.Mac
 						var type = column.ColumnDataType;
 						switch (type)
 						{
-							case (UnboundColumnType.NUMERIC):
+							case (UnboundColumnType.Decimal):
 								if (ascending)
 								{
 									Plays = Plays.OrderBy(x => !x.PlayData.ContainsKey(columnName) ||
@@ -163,7 +162,7 @@ namespace ZalvaVex.Mac
 										.ToList();
 								}
 								break;
-							case (UnboundColumnType.TIME):
+							case (UnboundColumnType.Integer):
 								if (ascending)
 								{
 									Plays = Plays.OrderBy(x => !x.PlayData.ContainsKey(columnName) ||
@@ -582,7 +581,7 @@ namespace ZalvaVex.Mac
 						var type = column.ColumnDataType;
 						switch (type)
 						{
-							case (UnboundColumnType.NUMERIC):
+							case (UnboundColumnType.Decimal):
 								var sortedValues = new List<double>();
 								foreach (var item in filterDialogData)
 								{
@@ -596,7 +595,7 @@ namespace ZalvaVex.Mac
 								}
 								filterDialogData = sorted;
 								break;
-							case (UnboundColumnType.TIME):
+							case (UnboundColumnType.Integer):
 								var sortedTimeValues = new List<int>();
 								foreach (var item in filterDialogData)
 								{

@@ -73,7 +73,7 @@ namespace ZalvaVex.Mac
                             AllowsFloats = false
                         };
                     }
-                    else if (macColumn.ColumnDataType == UnboundColumnType.Number)
+                    else if (macColumn.ColumnDataType == UnboundColumnType.Decimal)
                     {
                         view.Cell.Formatter = new DecimalNumberFormatterSubClass
                         {
@@ -156,7 +156,7 @@ namespace ZalvaVex.Mac
                                         DataSource.Plays[(int)row].PlayData.Remove(tableColumn.Identifier);
                                     }
                                 }
-                                else if (macColumn.ColumnDataType == UnboundColumnType.Number)
+                                else if (macColumn.ColumnDataType == UnboundColumnType.Decimal)
                                 {
                                     try
                                     {

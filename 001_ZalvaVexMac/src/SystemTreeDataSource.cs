@@ -54,9 +54,9 @@ namespace ZalvaVex.Mac
                     }
                 }
 
-                if (SystemTree.Any(x => x.DocumentType == ObjectType.Document))
+                if (SystemTree.Any(x => x.DocumentType == ObjectType.File))
                 {
-                    var dataView = SystemTree.Where(x => x.DocumentType == ObjectType.Document).OrderBy(y => y.Name);
+                    var dataView = SystemTree.Where(x => x.DocumentType == ObjectType.File).OrderBy(y => y.Name);
                     if (dataView != null)
                     {
                         foreach (var dataRow in dataView)
@@ -70,9 +70,9 @@ namespace ZalvaVex.Mac
                     }
                 }
 
-                if (SystemTree.Any(x => x.DocumentType == ObjectType.Library))
+                if (SystemTree.Any(x => x.DocumentType == ObjectType.CloudFolder))
                 {
-                    var dataView = SystemTree.Where(x => x.DocumentType == ObjectType.Library).OrderBy(y => y.Name);
+                    var dataView = SystemTree.Where(x => x.DocumentType == ObjectType.CloudFolder).OrderBy(y => y.Name);
                     foreach (var dataRow in dataView)
                     {
                         if (dataRow.Children.Any())
@@ -107,9 +107,9 @@ namespace ZalvaVex.Mac
                     dataTableView.AddRange(dataView);
                 }
 
-                if (displayItem.Children.Any(x => x.DocumentType == ObjectType.Document))
+                if (displayItem.Children.Any(x => x.DocumentType == ObjectType.File))
                 {
-                    var dataView = displayItem.Children.Where(x => x.DocumentType == ObjectType.Document).OrderBy(y => y.Name);
+                    var dataView = displayItem.Children.Where(x => x.DocumentType == ObjectType.File).OrderBy(y => y.Name);
 
                     foreach (var dataRow in dataView)
                     {

@@ -47,15 +47,15 @@ namespace ZalvaVex.Mac
 
             switch (dataItem.DocumentType)
             {
-                case ObjectType.Library:
+                case ObjectType.CloudFolder:
                     view.ImageView.Image = NSImage.ImageNamed("cloud");
                     break;
                 case ObjectType.Folder:
                     view.ImageView.Image = NSImage.ImageNamed("NSFolder");
                     break;
-                case ObjectType.MediaFile:
-                case ObjectType.Document:
-                    if (dataItem.DocumentType == ObjectType.MediaFile && dataItem.IsDownloaded)
+                case ObjectType.CloudFile:
+                case ObjectType.File:
+                    if (dataItem.DocumentType == ObjectType.CloudFile && dataItem.IsDownloaded)
                     {
                         view.ImageView.Image = NSImage.ImageNamed("mediaFileDownloaded");
                     }

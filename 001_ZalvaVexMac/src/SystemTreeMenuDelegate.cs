@@ -40,7 +40,7 @@ namespace ZalvaVex.Mac
                 var objectType = item.DocumentType;
                 switch (objectType)
                 {
-                    case ObjectType.MediaFile:
+                    case ObjectType.CloudFile:
                         for (var x = 0; x < length; x++)
                         {
                             switch (MenuItems[x].Identifier)
@@ -68,7 +68,7 @@ namespace ZalvaVex.Mac
                         }
                         break;
 
-                    case ObjectType.Document:
+                    case ObjectType.File:
                         for (var x = 0; x < length; x++)
                         {
                             switch (MenuItems[x].Identifier)
@@ -99,7 +99,7 @@ namespace ZalvaVex.Mac
                         }
                         break;
 
-                    case ObjectType.Library:
+                    case ObjectType.CloudFolder:
                         {
                             for (var y = 0; y < length; y++)
                             {

@@ -5,6 +5,7 @@ using Foundation;
 using WebKit;
 using ZalvaVex.Mac.Delegates;
 using ZalvaVex.Core;
+using ZalvaVex.Core.Models;
 using NLog;
 
 namespace ZalvaVex.Mac
@@ -18,6 +19,8 @@ namespace ZalvaVex.Mac
         bool isSubscribing;
 
         WebViewerNavDelegate navDelegate;
+
+        UserAccount User;
 
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
@@ -81,18 +84,18 @@ namespace ZalvaVex.Mac
                         WebViewer.LoadHtmlString(@"<html<body><p></p></body></html>", null);
                         Logger.Info(s.UserInfo.EmailAddress + " logged in at " + DateTime.Now.ToString());
 
-                        TempoSettings.User = s.UserInfo;
+                        User = s.UserInfo;
 
-                        isTrial = TempoSettings.User.IsTrial;
+                        isTrial = User.IsTrial;
 
                         // Stop the authorization process if the user is whitelisted
-                        if (TempoSettings.User.IsWhiteListed)
+                        if (User.IsWhiteListed)
                         {
                             isAuthorized = true;
                         }
                         else
                         {
-                            isActive = TempoSettings.User.IsSubscriptionActive;
+                            isActive = User.IsSubscriptionActive;
 
                             if (isActive)
                             {
@@ -174,7 +177,7 @@ namespace ZalvaVex.Mac
 
             try
             {
-                NSUrl subscribeUrl = new NSUrl("https://app-service.example/subscribe/" + TempoSettings.User.EmailAddress);
+                NSUrl subscribeUrl = new NSUrl("https://app-service.example/subscribe/" + User.EmailAddress);
                 isSubscribing = true;
 
                 WebViewer.LoadRequest(new NSUrlRequest(subscribeUrl));
@@ -183,8 +186,8 @@ namespace ZalvaVex.Mac
                 navDelegate.SubscriptionCreated += (o, s) =>
                 {
                     View.Window.OrderOut(this);
-                    TempoSettings.User.IsSubscriptionActive = true;
-                    TempoSettings.User.SubScriptionId = s.SubscriptionId;
+                    User.IsSubscriptionActive = true;
+                    User.SubScriptionId = s.SubscriptionId;
                     isActive = true;
                     isAuthorized = true;
 

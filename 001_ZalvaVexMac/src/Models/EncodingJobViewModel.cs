@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using AppKit;
 using Foundation;
-using NLogger;
+using static ZalvaVex.Mac.NLogger;
 using ZalvaVex.Core.Encoding;
 using ZalvaVex.Core.Events;
 using ZalvaVex.Core.Models;

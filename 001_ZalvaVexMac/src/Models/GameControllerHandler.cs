@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Foundation;
 using GameController;
-using NLogger;
+using static ZalvaVex.Mac.NLogger;
 using ZalvaVex.Core.Enumerators;
 using ZalvaVex.Core.Interfaces;
 using ZalvaVex.Core.Remotes;
@@ -22,7 +22,7 @@ namespace ZalvaVex.Mac.Models
 
         #region Computed Properties
         public VideoPlayerState PlayerStateBeforeButtonPress { get; private set; }
-        public RemoteType RemoteControlType { get; } = RemoteType.GameController;
+        public RemoteType RemoteControlType { get; } = RemoteType.Xbox;
         public bool IsConnected { get; } = true;
         #endregion
 
