@@ -1,0 +1,169 @@
+using AppKit;
+using Xunit;
+using ZalvaVex.Core;
+using ZalvaVex.Core.Enumerators;
+using ZalvaVex.Core.Models;
+using ZalvaVex.Mac;
+using ZalvaVex.Mac.Events;
+using ZalvaVex.Mac.Models;
+
+namespace ZalvaVex.Tests
+{
+    public class AppStartTests
+    {
+        [Fact]
+        public void MainWindowLoadsFromTheStoryboardWithItsOutlets()
+        {
+            var vc = MainWindow.Open(TestMedia.NewFolder());
+
+            Assert.NotNull(vc.VideoPlayer.Player);
+            Assert.IsType<PlaylistDataSource>(vc.PlaylistTableView.DataSource);
+            Assert.IsType<SystemTreeDataSource>(vc.SystemTreeOutlineView.DataSource);
+            Assert.IsType<TempoTableHeaderView>(vc.PlaylistTableView.HeaderView);
+            Assert.Equal("My Library", vc.Row("My Library").Name);
+            Assert.Equal(new[] { "RowNumber", "Name", "Down" }, vc.PlaylistTableView.TableColumns().Take(3).Select(c => c.Identifier));
+        }
+
+        [Fact]
+        public void CorePlaysAndItemsConvertForTheTableAndOutline()
+        {
+            var play = new Play { PlayNumber = 3, PlayName = "game.003", PlayData = { ["Down"] = 2L } };
+            play.Views.Add(new TempoMediaObject("/v/game.mp4") { InPoint = 1, OutPoint = 2 });
+            var back = new PlayMac(play).ConvertToWinPlay();
+            Assert.Equal(Newtonsoft.Json.JsonConvert.SerializeObject(play), Newtonsoft.Json.JsonConvert.SerializeObject(back));
+            Assert.Equal(play.Views[0].MediaId, back.Views[0].MediaId);
+
+            var root = new DisplayItem(Guid.NewGuid(), Guid.Empty, "/lib", ObjectType.Folder);
+            var folder = new DisplayItem(Guid.NewGuid(), root.Id, "/lib/Week1", ObjectType.Folder);
+            var clip = new DisplayItem(Guid.NewGuid(), folder.Id, "/lib/Week1/a.mp4", ObjectType.File);
+            var tree = Assert.Single(DisplayItemMac.BuildTree(new[] { clip, root, folder }));
+            Assert.Equal("a.mp4", tree.Children.Single().Children.Single().Name);
+        }
+    }
+
+    public class LibraryOutlineTests
+    {
+        static string Library(out string clip)
+        {
+            var library = TestMedia.NewFolder();
+            Directory.CreateDirectory(Path.Combine(library, "Week1"));
+            clip = TestMedia.Clip(Path.Combine(library, "Week1"), "game.mp4");
+            TestMedia.Clip(Path.Combine(library, "Week1"), "practice.mp4", 1);
+            return library;
+        }
+
+        [Fact]
+        public void MenuKeepsTheItemsOfTheClickedType()
+        {
+            var vc = MainWindow.Open(Library(out _));
+
+            Assert.Equal(new[] { "separator1", "rename", "delete", "playasplaylist", "newfolder", "separator2", "importfile", "importzipfile", "importextractedzip", "separator3" }, vc.OpenMenu("Week1"));
+            Assert.Equal(new[] { "open", "separator1", "rename", "delete" }, vc.OpenMenu("game.mp4"));
+            Assert.Equal(new[] { "separator1", "rename", "delete", "playasplaylist" }, vc.OpenMenu("game.mp4", "practice.mp4"));
+        }
+
+        [Fact]
+        public void OpenAndPlayAsPlaylistFillTheTable()
+        {
+            var vc = MainWindow.Open(Library(out _));
+
+            vc.OpenMenu("game.mp4");
+            vc.Choose("open");
+            MainWindow.RunUntil(() => vc.PlaylistTableView.RowCount == 1);
+            Assert.Equal(new[] { "game.001" }, vc.PlaylistTableView.Cells("Name"));
+
+            vc.OpenMenu("Week1");
+            vc.Choose("playasplaylist");
+            MainWindow.RunUntil(() => vc.PlaylistTableView.RowCount == 2);
+            Assert.Equal(new[] { "game.001", "practice.001" }, vc.PlaylistTableView.Cells("Name"));
+        }
+
+        [Fact]
+        public void NewFolderTwiceReportsTheCoreError()
+        {
+            var library = Library(out _);
+            var output = new StringWriter();
+            Console.SetOut(output);
+            var vc = MainWindow.Open(library);
+
+            vc.OpenMenu("Week1");
+            vc.Choose("newfolder");
+            MainWindow.RunUntil(() => vc.Row("New Folder") != null);
+            vc.OpenMenu("Week1");
+            vc.Choose("newfolder");
+            MainWindow.RunUntil(() => output.ToString().Contains("FolderExistsException"));
+            Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+        }
+
+        [Fact]
+        public void RenameAsksForTheNameAndEmptyChangesNothing()
+        {
+            var library = Library(out var clip);
+            var vc = MainWindow.Open(library);
+            void Rename(string name)
+            {
+                vc.OpenMenu("game.mp4");
+                vc.Choose("rename");
+                MainWindow.RunUntil(() => vc.PresentedViewControllers.Any());
+                var sheet = (SheetViewController)vc.PresentedViewControllers[0];
+                Assert.Equal("game.mp4", sheet.Outlet<NSTextField>("DialogResultTextBox").StringValue);
+                sheet.Outlet<NSTextField>("DialogResultTextBox").Edit(name);
+                sheet.View.Subviews.OfType<NSButton>().First(b => b.Title == "OK").PerformClick(null);
+            }
+
+            Rename("");
+            Assert.True(File.Exists(clip));
+            Rename("opponent");
+            Assert.True(File.Exists(Path.Combine(library, "Week1", "opponent.mp4")));
+            Assert.NotNull(vc.Row("opponent.mp4"));
+        }
+
+        [Fact]
+        public void DeleteAsksFirst()
+        {
+            var vc = MainWindow.Open(Library(out var clip), "No\nYes\n");
+
+            vc.OpenMenu("game.mp4");
+            vc.Choose("delete");
+            NSApplication.MainLoop.Run();
+            Assert.True(File.Exists(clip));
+            vc.OpenMenu("game.mp4");
+            vc.Choose("delete");
+            MainWindow.RunUntil(() => !File.Exists(clip));
+            Assert.Null(vc.Row("game.mp4"));
+        }
+
+        [Fact]
+        public void ImportFileCopiesThePickedFilesAndReportsAnExistingOne()
+        {
+            var library = Library(out var clip);
+            var source = TestMedia.NewFolder();
+            var extra = TestMedia.Clip(source, "scout.mp4", 1);
+            File.WriteAllText(Path.ChangeExtension(extra, ".tempo"), "{}");
+            var output = new StringWriter();
+            Console.SetOut(output);
+            var vc = MainWindow.Open(library, $"{extra}\n{clip}\n\nYes\n");
+
+            vc.OpenMenu("Week1");
+            vc.Choose("importfile");
+            MainWindow.RunUntil(() => vc.Row("scout.mp4") != null);
+            Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+
+            Assert.True(File.Exists(Path.Combine(library, "Week1", "scout.tempo")));
+            Assert.Contains("game.mp4: File already exists", output.ToString());
+        }
+
+        [Fact]
+        public void RefreshLibraryMessageReloadsTheOutline()
+        {
+            var library = Library(out _);
+            var vc = MainWindow.Open(library);
+            Directory.CreateDirectory(Path.Combine(library, "Week2"));
+            Assert.Null(vc.Row("Week2"));
+
+            TempoMessenger.SendNotification(this, new Message(Command.RefreshLibrary, null), "mainviewcontroller");
+
+            Assert.NotNull(vc.Row("Week2"));
+        }
+    }
+}
