@@ -270,6 +270,7 @@ namespace ZalvaVex.Tests
         [Fact]
         public void SettingsSaveAndLoad()
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(TempoSettings.SettingsPath));
             File.Delete(TempoSettings.SettingsPath);
             TempoSettings.LoadSettings();
             Assert.Equal(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "Tempo Library"), TempoSettings.LibraryPath);
