@@ -371,6 +371,7 @@ namespace ZalvaVex.Mac
                 catch (FileNotFoundException)
                 {
                     columns = TempoFunctions.LoadDefaultColumns();
+                    TempoFunctions.SaveFields(columns);
                 }
                 var playFields = playlistDataSource._plays.SelectMany(p => p.PlayData.Keys).Distinct();
                 columns.AddRange(TempoFunctions.GetUndefinedColumns(playFields, columns.Select(c => c.FieldName)));
