@@ -245,7 +245,7 @@ namespace ZalvaVex.Mac
             {
                 if (isNewField)
                 {
-                    if (fieldsDataSource.Fields.Count(x => x.FieldName == FieldNameTextField.StringValue) > 1)
+                    if (fieldsDataSource.Fields.Count(x => x.FieldName == FieldNameTextField.StringValue) > 0)
                     {
                         ViewController.ShowAlertBox(NSAlertStyle.Warning, "This field already exists. Please rename this one or press cancel to remove it.", "Warning", AlertButtons.OK);
                         return;

@@ -172,6 +172,7 @@ namespace AppKit
         public NSButton(IntPtr handle) : base(handle) { }
         public string Title { get; set; }
         public NSCellStateValue State { get; set; }
+        public new int IntValue { get => (int)State; set => State = (NSCellStateValue)value; }
         public NSButtonType ButtonType { get; private set; }
         public void SetButtonType(NSButtonType type) => ButtonType = type;
 

@@ -14,6 +14,7 @@ namespace ZalvaVex.Tests
         public static ViewController Open(string library, string answers = "")
         {
             Console.SetIn(new StringReader(answers));
+            NLogger.InitializeLogger();
             TempoSettings.LibraryPath = library;
             TempoSettings.User = null;
             var window = (NSWindowController)NSStoryboard.FromName("Main", null).InstantiateControllerWithIdentifier("MainWindowController");
