@@ -125,6 +125,34 @@ namespace ZalvaVex.Tests
         }
 
         [Fact]
+        public async Task HeaderMenuDefinesAnUndefinedFieldAndMergesAField()
+        {
+            var (vc, clip) = await OpenPlaylist();
+            var table = vc.PlaylistTableView;
+            NSMenu HeaderMenu(string column) => table.HeaderView.MenuForEvent(new NSEvent { LocationInWindow = new CGPoint(Column(table, column), 0) });
+
+            var menu = HeaderMenu("Weather");
+            Assert.True(menu.Items[7].Enabled);
+            menu.PerformActionForItem(7);
+            var typeSheet = (FieldTypeSheetController)vc.PresentedViewControllers.Single();
+            typeSheet.Outlet<NSPopUpButton>("FieldTypeDropDown").SelectItem("String");
+            typeSheet.View.Subviews.OfType<NSButton>().First(b => b.Title == "OK").PerformClick(null);
+            Assert.Contains(TempoFunctions.LoadColumns(), c => c.FieldName == "Weather");
+            Assert.False(HeaderMenu("Weather").Items[7].Enabled);
+
+            HeaderMenu("Call").PerformActionForItem(8);
+            var mergeSheet = (MergeFieldViewController)vc.PresentedViewControllers.Single();
+            var fieldsTable = mergeSheet.Outlet<NSTableView>("FieldsTableView");
+            fieldsTable.SelectRow(Array.IndexOf(fieldsTable.Cells("FieldName"), "Weather"), false);
+            mergeSheet.Outlet<NSButton>("OverwriteCheckBox").PerformClick(null);
+            mergeSheet.View.Subviews.OfType<NSButton>().First(b => b.Title == "OK").PerformClick(null);
+
+            var saved = await TempoFunctions.GetPlaysFromFile(clip);
+            Assert.Equal(new object[] { "Pass", "Run", "Run" }, saved.Select(p => p.PlayData["Weather"]));
+            File.Delete(Path.Combine(Path.GetDirectoryName(TempoSettings.SettingsPath), "tempocolumns.json"));
+        }
+
+        [Fact]
         public async Task SelectingARowSeeksThePlayerAndNextViewMovesWithinThePlay()
         {
             var (vc, _) = await OpenPlaylist();
