@@ -127,6 +127,7 @@ namespace ZalvaVex.Tests
         [Fact]
         public async Task HeaderMenuDefinesAnUndefinedFieldAndMergesAField()
         {
+            File.Delete(Path.Combine(Path.GetDirectoryName(TempoSettings.SettingsPath), "tempocolumns.json"));
             var (vc, clip) = await OpenPlaylist();
             var table = vc.PlaylistTableView;
             NSMenu HeaderMenu(string column) => table.HeaderView.MenuForEvent(new NSEvent { LocationInWindow = new CGPoint(Column(table, column), 0) });
