@@ -32,6 +32,17 @@ namespace ZalvaVex.Tests
             var saved = TempoFunctions.LoadColumns().Last();
             Assert.Equal(("Weather", Core.Enumerators.UnboundColumnType.Integer), (saved.FieldName, saved.FieldType));
             Assert.Equal("Weather", vc.PlaylistTableView.TableColumns().OfType<MacTempoColumn>().Last().Identifier);
+
+            var table = fields.Outlet<NSTableView>("FieldsTableView");
+            table.ClickRow(Array.IndexOf(table.Cells("FieldName"), "Comments"));
+            name.Edit("Notes");
+            Button("OK").PerformClick(null);
+            table.ClickRow(Array.IndexOf(table.Cells("FieldName"), "Hash"));
+            Button("Delete").PerformClick(null);
+            var columns = vc.PlaylistTableView.TableColumns().Select(c => c.Identifier).ToList();
+            Assert.Contains("Notes", columns);
+            Assert.DoesNotContain("Comments", columns);
+            Assert.DoesNotContain("Hash", TempoFunctions.LoadColumns().Select(c => c.FieldName));
         }
 
         [Fact]
