@@ -28,7 +28,7 @@ namespace ZalvaVex.Tests
                 button.IsPressed = true;
                 MainWindow.RunUntil(until);
                 button.IsPressed = false;
-                Thread.Sleep(100); // the handler polls every 20 ms: let it see the release
+                Thread.Sleep(400); // the handler polls every 20 ms, later when the machine is busy: let it see the release
             }
             try
             {
