@@ -25,23 +25,15 @@ namespace AppKit
     public class MainLoop : SynchronizationContext
     {
         readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
-        int loopThread = -1;
 
         public override void Post(SendOrPostCallback d, object state) => queue.Add(() => d(state));
         public void Post(Action action) => queue.Add(action);
-
-        public void Send(Action action)
-        {
-            if (Thread.CurrentThread.ManagedThreadId == loopThread || loopThread < 0) action();
-            else { using var done = new ManualResetEventSlim(); queue.Add(() => { try { action(); } finally { done.Set(); } }); done.Wait(); }
-        }
 
         /// <summary>Runs the queued work until the condition holds; with no condition, only what is queued now.</summary>
         public void Run(Func<bool> until = null, TimeSpan? timeout = null)
         {
             var previous = Current;
             SetSynchronizationContext(this);
-            loopThread = Thread.CurrentThread.ManagedThreadId;
             var end = DateTime.UtcNow + (timeout ?? TimeSpan.FromDays(1));
             try
             {
@@ -196,7 +188,6 @@ namespace AppKit
         public NSObject RepresentedObject { get; set; }
         public NSViewController PresentingViewController { get; private set; }
         public List<NSViewController> PresentedViewControllers { get; } = new List<NSViewController>();
-        public bool IsViewLoaded => view != null;
 
         public NSView View
         {
@@ -236,8 +227,6 @@ namespace AppKit
             controller.View.Window = View.Window;
             controller.Appear();
         }
-
-        public void PresentViewControllerAsModalWindow(NSViewController controller) => PresentViewControllerAsSheet(controller);
 
         public void DismissViewController(NSViewController controller)
         {

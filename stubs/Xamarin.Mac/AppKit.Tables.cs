@@ -121,12 +121,6 @@ namespace AppKit
             return -1;
         }
 
-        public nint RowForView(NSView view)
-        {
-            foreach (var pair in views) if (pair.Value == view) return pair.Key.Item1;
-            return -1;
-        }
-
         public NSSortDescriptor[] SortDescriptors
         {
             get => sortDescriptors;
@@ -161,13 +155,6 @@ namespace AppKit
             foreach (var i in indexes) if ((nint)i >= 0 && (nint)i < RowCount) next.Add(i);
             if (next.SequenceEqual(selection)) return;
             selection = next;
-            SelectionDidChange();
-        }
-
-        public void DeselectAll(NSObject sender)
-        {
-            if (selection.Count == 0) return;
-            selection = new NSMutableIndexSet();
             SelectionDidChange();
         }
 
@@ -232,7 +219,6 @@ namespace AppKit
 
         public NSObject ItemAtRow(nint row) => row >= 0 && row < rows.Count ? rows[(int)row] : null;
         public nint RowForItem(NSObject item) => rows.IndexOf(item);
-        public bool IsItemExpanded(NSObject item) => expanded.Contains(item);
 
         public void ExpandItem(NSObject item, bool expandChildren = false)
         {

@@ -76,16 +76,8 @@ namespace AppKit
             Subviews.Add(view);
         }
 
-        public void RemoveFromSuperview()
-        {
-            Superview?.Subviews.Remove(this);
-            Superview = null;
-        }
-
         public CGPoint ConvertPointFromView(CGPoint point, NSView view) => point;
     }
-
-    public class NSFormatterCell : NSObject { }
 
     public class NSCell : NSObject
     {
@@ -253,7 +245,6 @@ namespace AppKit
         public void AddItem(NSMenuItem item) { item.Menu = this; items.Add(item); }
         public void RemoveItem(NSMenuItem item) => items.Remove(item);
         public void RemoveAllItems() => items.Clear();
-        public NSMenuItem ItemWithTitle(string title) => items.FirstOrDefault(i => i.Title == title);
 
         /// <summary>What opening the menu does: its delegate prepares the items.</summary>
         public void Open() => Delegate?.MenuWillOpen(this);

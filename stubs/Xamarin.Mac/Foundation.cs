@@ -45,7 +45,6 @@ namespace Foundation
 
         /// <summary>Queues the action on the main loop that NSApplication runs.</summary>
         public void BeginInvokeOnMainThread(Action action) => AppKit.NSApplication.MainLoop.Post(action);
-        public void InvokeOnMainThread(Action action) => AppKit.NSApplication.MainLoop.Send(action);
 
         /// <summary>Key-value observing: observers added with AddObserver hear each change.</summary>
         readonly List<(string Key, Action<NSObject> Observer)> observers = new List<(string, Action<NSObject>)>();

@@ -41,7 +41,6 @@ namespace CoreMedia
             var scale = Math.Max(a.TimeScale, b.TimeScale);
             return FromSeconds(a.Seconds + b.Seconds, scale);
         }
-        public static CMTime Subtract(CMTime a, CMTime b) => FromSeconds(a.Seconds - b.Seconds, Math.Max(a.TimeScale, b.TimeScale));
     }
 
     public struct CMTimeRange
@@ -84,7 +83,6 @@ namespace AVFoundation
     {
         public AVAsset Asset { get; }
         public AVPlayerItem(AVAsset asset) { Asset = asset; }
-        public static AVPlayerItem FromAsset(AVAsset asset) => new AVPlayerItem(asset);
     }
 
     public class AVPlayer : NSObject
