@@ -107,9 +107,9 @@ namespace ZalvaVex.Mac
                     dataTableView.AddRange(dataView);
                 }
 
-                if (displayItem.Children.Any(x => x.DocumentType == ObjectType.File))
+                if (displayItem.Children.Any(x => x.DocumentType == ObjectType.File || x.DocumentType == ObjectType.CloudFile))
                 {
-                    var dataView = displayItem.Children.Where(x => x.DocumentType == ObjectType.File).OrderBy(y => y.Name);
+                    var dataView = displayItem.Children.Where(x => x.DocumentType == ObjectType.File || x.DocumentType == ObjectType.CloudFile).OrderBy(y => y.Name);
 
                     foreach (var dataRow in dataView)
                     {

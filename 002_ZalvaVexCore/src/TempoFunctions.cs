@@ -23,7 +23,7 @@ namespace ZalvaVex.Core
 {
     public static class TempoFunctions
     {
-        private const string StorageConnectionString = "DefaultEndpointsProtocol=https;AccountName=<storage-account-name>;AccountKey=<storage-account-key>;EndpointSuffix=core.windows.net";
+        private static string StorageConnectionString => Environment.GetEnvironmentVariable("ZALVAVEX_STORAGE_CONNECTION") ?? "DefaultEndpointsProtocol=https;AccountName=<storage-account-name>;AccountKey=<storage-account-key>;EndpointSuffix=core.windows.net";
 
         private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
         public static void BackupTempoFiles(string LibraryPath)
@@ -118,7 +118,7 @@ namespace ZalvaVex.Core
         {
             try
             {
-                var request = WebRequest.Create($"https://fileshare-api.example/api/GetFileShare?userEmail={Uri.EscapeDataString(emailAddress ?? "")}&md5Value={md5}&fileName={Uri.EscapeDataString(fileName ?? "")}");
+                var request = WebRequest.Create($"{SharedFile.FileShareUrl}/api/GetFileShare?userEmail={Uri.EscapeDataString(emailAddress ?? "")}&md5Value={md5}&fileName={Uri.EscapeDataString(fileName ?? "")}");
                 using (var response = await request.GetResponseAsync())
                 using (Stream stream = response.GetResponseStream())
                 using (StreamReader sr = new StreamReader(stream))

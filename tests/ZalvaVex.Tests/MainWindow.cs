@@ -1,5 +1,6 @@
 using AppKit;
 using ZalvaVex.Core;
+using ZalvaVex.Core.Models;
 using ZalvaVex.Mac;
 using ZalvaVex.Mac.Models;
 
@@ -11,12 +12,12 @@ namespace ZalvaVex.Tests
     /// </summary>
     public static class MainWindow
     {
-        public static ViewController Open(string library, string answers = "")
+        public static ViewController Open(string library, string answers = "", UserModel user = null)
         {
             Console.SetIn(new StringReader(answers));
             NLogger.InitializeLogger();
             TempoSettings.LibraryPath = library;
-            TempoSettings.User = null;
+            TempoSettings.User = user;
             var window = (NSWindowController)NSStoryboard.FromName("Main", null).InstantiateControllerWithIdentifier("MainWindowController");
             window.ShowWindow(null);
             return (ViewController)window.ContentViewController;

@@ -15,6 +15,7 @@ namespace ZalvaVex.Core.Api
     public static class ApiFunctions
     {
         static readonly HttpClient httpClient = new HttpClient();
+        static string MediaServiceUrl => Environment.GetEnvironmentVariable("ZALVAVEX_MEDIA_SERVICE_URL") ?? "https://media-service.example";
         public static AuthenticationResult AuthResult;
 
         #region API Functions
@@ -23,7 +24,7 @@ namespace ZalvaVex.Core.Api
             try
             {
                 var id = ParseIdToken(AuthResult.IdToken)["oid"]?.ToString();
-                string url = $"https://media-service.example/api/user?id={id}";
+                string url = $"{MediaServiceUrl}/api/user?id={id}";
                 string data = await GetHttpContentWithToken(url);
 
                 if (string.IsNullOrEmpty(data))
@@ -55,7 +56,7 @@ namespace ZalvaVex.Core.Api
             {
                 httpClient.DefaultRequestHeaders.Clear();
 
-                var request = new HttpRequestMessage(HttpMethod.Get, "https://media-service.example/api/user/verifyuser?id=" + TempoSettings.User.Id + "&sessionId=" + TempoSettings.User.SessionId);
+                var request = new HttpRequestMessage(HttpMethod.Get, MediaServiceUrl + "/api/user/verifyuser?id=" + TempoSettings.User.Id + "&sessionId=" + TempoSettings.User.SessionId);
 
                 var response = await httpClient.SendAsync(request);
                 var data = await response.Content.ReadAsStringAsync();
@@ -71,7 +72,7 @@ namespace ZalvaVex.Core.Api
         {
             try
             {
-                string url = $"https://media-service.example/api/library/{libraryId}";
+                string url = $"{MediaServiceUrl}/api/library/{libraryId}";
 
                 var data = await GetHttpContentWithToken(url);
 
@@ -98,7 +99,7 @@ namespace ZalvaVex.Core.Api
             try
             {
                 httpClient.DefaultRequestHeaders.Clear();
-                var request = new HttpRequestMessage(HttpMethod.Get, $"https://media-service.example/api/functions/isappupdateavailable?iswindows={isWindows}&major={major}&minor={minor}&build={build}");
+                var request = new HttpRequestMessage(HttpMethod.Get, $"{MediaServiceUrl}/api/functions/isappupdateavailable?iswindows={isWindows}&major={major}&minor={minor}&build={build}");
 
                 var response = await httpClient.SendAsync(request);
                 var data = await response.Content.ReadAsStringAsync();

@@ -12,6 +12,7 @@ namespace ZalvaVex.Core.Models
   {
     private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
     private static readonly HttpClient client = new HttpClient();
+    internal static string FileShareUrl => Environment.GetEnvironmentVariable("ZALVAVEX_FILESHARE_URL") ?? "https://fileshare-api.example";
 
     public Guid Id { get; set; }
     public string Hash { get; set; }
@@ -35,7 +36,7 @@ namespace ZalvaVex.Core.Models
     {
       try
       {
-        string uri = "https://fileshare-api.example/api/NewFileShare";
+        string uri = $"{FileShareUrl}/api/NewFileShare";
         var content = new StringContent(JsonConvert.SerializeObject(this), System.Text.Encoding.UTF8, "application/json");
         HttpResponseMessage response = await client.PostAsync(uri, content);
         if(!response.IsSuccessStatusCode)
@@ -54,7 +55,7 @@ namespace ZalvaVex.Core.Models
     {
       try
       {
-        string uri = "https://fileshare-api.example/api/UpdateFileShare";
+        string uri = $"{FileShareUrl}/api/UpdateFileShare";
         var content = new StringContent(JsonConvert.SerializeObject(this), System.Text.Encoding.UTF8, "application/json");
         HttpResponseMessage response = await client.PutAsync(uri, content);
         if (!response.IsSuccessStatusCode)
@@ -73,7 +74,7 @@ namespace ZalvaVex.Core.Models
     {
       try
       {
-        string uri = $"https://fileshare-api.example/api/DeleteFileShare?id={this.Id}";
+        string uri = $"{FileShareUrl}/api/DeleteFileShare?id={this.Id}";
         HttpResponseMessage response = await client.GetAsync(uri);
         if (!response.IsSuccessStatusCode)
         {

@@ -66,7 +66,7 @@ namespace ZalvaVex.Core.Models
         {
             try
             {
-                var response = await WebRequest.Create($"https://accounts.example/api/isuservalid?email={Uri.EscapeDataString(EmailAddress ?? string.Empty)}&token={Uri.EscapeDataString(AuthToken ?? string.Empty)}").GetResponseAsync();
+                var response = await WebRequest.Create($"{Environment.GetEnvironmentVariable("ZALVAVEX_ACCOUNTS_URL") ?? "https://accounts.example"}/api/isuservalid?email={Uri.EscapeDataString(EmailAddress ?? string.Empty)}&token={Uri.EscapeDataString(AuthToken ?? string.Empty)}").GetResponseAsync();
                 using (response)
                 {
                     using (var reader = new StreamReader(response.GetResponseStream()))
