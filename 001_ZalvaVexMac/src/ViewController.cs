@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -275,6 +276,76 @@ namespace ZalvaVex.Mac
                 }
             }
             LoadLibrary();
+        }
+
+        [Action("ImportZipFileAction:")]
+        void ImportZipFileAction(NSObject sender) => ImportZip(OpenFileDialog(true, false));
+
+        [Action("ImportExtractedZipAction:")]
+        void ImportExtractedZipAction(NSObject sender) => ImportZip(OpenFileDialog(false, true));
+
+        /// <summary>Extracts a zip (or copies its extracted folder) into the clicked folder, then asks for the order of the camera angles in its data.</summary>
+        void ImportZip(NSUrl[] urls)
+        {
+            if (urls == null || urls.Length == 0)
+            {
+                return;
+            }
+            var source = urls[0].Path;
+            var destination = Path.Combine(ClickedItem.Item.FullPath, Path.GetFileNameWithoutExtension(source));
+            if (Directory.Exists(destination))
+            {
+                ShowAlertBox(NSAlertStyle.Warning, $"{Path.GetFileName(destination)} already exists", "Error");
+                return;
+            }
+            ImportZipSegueData import;
+            List<Play> plays;
+            try
+            {
+                if (File.Exists(source))
+                {
+                    ZipFile.ExtractToDirectory(source, destination);
+                }
+                else
+                {
+                    foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+                    {
+                        var target = Path.Combine(destination, Path.GetRelativePath(source, file));
+                        Directory.CreateDirectory(Path.GetDirectoryName(target));
+                        File.Copy(file, target);
+                    }
+                }
+                var dataPath = Directory.GetFiles(destination, "*.tempo", SearchOption.AllDirectories).FirstOrDefault()
+                    ?? throw new FileNotFoundException("The zip holds no .tempo data");
+                var json = File.ReadAllText(dataPath);
+                plays = json.Contains("\"FileVersion\"") ? TempoFunctions.LoadTempoTimecodeFile(json, dataPath) : TempoFunctions.LoadTempoFrameNumberFile(json, dataPath);
+                import = new ImportZipSegueData(source, destination, dataPath, plays.SelectMany(p => p.Views).Select(v => v.Camera).Distinct().ToList(), ClickedItem.Item.Id);
+            }
+            catch (Exception ex)
+            {
+                if (Directory.Exists(destination))
+                {
+                    Directory.Delete(destination, true);
+                }
+                ShowAlertBox(NSAlertStyle.Warning, ex.Message, "Error");
+                return;
+            }
+
+            var sheet = (SortAnglesViewController)Storyboard.InstantiateControllerWithIdentifier("SortAnglesViewController");
+            sheet.Presentor = this;
+            sheet.LoadData(import.SortedAngles);
+            sheet.SheetAccepted += (s, e) =>
+            {
+                foreach (var play in plays)
+                {
+                    play.Views = play.Views.OrderBy(v => sheet.Angles.IndexOf(v.Camera)).ToList();
+                }
+                var name = Path.GetFileName(import.DestinationPath);
+                TempoDataFile.SavePlaylist(new TempoDataFile(plays, Path.Combine(import.DestinationPath, "~" + name + ".tempo")));
+                LoadLibrary();
+            };
+            sheet.SheetCanceled += (s, e) => Directory.Delete(import.DestinationPath, true);
+            PresentViewControllerAsSheet(sheet);
         }
 
         [Action("RefreshLibraryAction:")]

@@ -153,6 +153,64 @@ namespace ZalvaVex.Tests
             Assert.Contains("game.mp4: File already exists", output.ToString());
         }
 
+        /// <summary>A game's film as a zip holds: two angles and the .tempo data of two plays, tight before wide.</summary>
+        static string ZipFolder()
+        {
+            var folder = TestMedia.NewFolder();
+            var game = Directory.CreateDirectory(Path.Combine(folder, "game")).FullName;
+            var plays = Enumerable.Range(1, 2).Select(n => new Play { PlayNumber = n, PlayName = $"game.00{n}" }).ToList();
+            foreach (var (camera, file) in new[] { ("Tight", "tight.mp4"), ("Wide", "wide.mp4") })
+            {
+                var clip = TestMedia.Clip(game, file, 1, true);
+                plays.ForEach(p => p.Views.Add(new TempoMediaObject(clip) { Camera = camera, InPoint = 0, OutPoint = 1 }));
+            }
+            TempoDataFile.SavePlaylist(new TempoDataFile(plays, Path.Combine(game, "game.tempo")));
+            return game;
+        }
+
+        static SortAnglesViewController ImportZip(ViewController vc, string identifier)
+        {
+            vc.OpenMenu("Week1");
+            vc.Choose(identifier);
+            MainWindow.RunUntil(() => vc.PresentedViewControllers.Any());
+            return (SortAnglesViewController)vc.PresentedViewControllers[0];
+        }
+
+        [Fact]
+        public void ImportZipSavesThePlaylistInTheSortedAngleOrder()
+        {
+            var library = Library(out _);
+            var game = ZipFolder();
+            System.IO.Compression.ZipFile.CreateFromDirectory(game, game + ".zip");
+            var vc = MainWindow.Open(library, $"{game}.zip\n\n");
+
+            var sheet = ImportZip(vc, "importzipfile");
+            Assert.Equal(new[] { "Tight", "Wide" }, sheet.Angles);
+            var table = sheet.Outlet<NSTableView>("AnglesTableView");
+            table.ClickRow(1);
+            sheet.View.Subviews.OfType<NSButton>().First(b => b.Title == "Up").PerformClick(null);
+            sheet.View.Subviews.OfType<NSButton>().First(b => b.Title == "OK").PerformClick(null);
+
+            var saved = Path.Combine(library, "Week1", "game", "~game.tempo");
+            var plays = TempoFunctions.LoadTempoTimecodeFile(File.ReadAllText(saved), saved);
+            Assert.All(plays, p => Assert.Equal(new[] { "Wide", "Tight" }, p.Views.Select(v => v.Camera)));
+            Assert.Equal(Path.Combine(library, "Week1", "game", "wide.mp4"), plays[0].Views[0].Source);
+            Assert.True(vc.Row("game").Item.IsZip);
+        }
+
+        [Fact]
+        public void ImportExtractedZipCancelledLeavesNothing()
+        {
+            var library = Library(out _);
+            var vc = MainWindow.Open(library, $"{ZipFolder()}\n\n");
+
+            var sheet = ImportZip(vc, "importextractedzip");
+            Assert.True(File.Exists(Path.Combine(library, "Week1", "game", "wide.mp4")));
+            sheet.View.Subviews.OfType<NSButton>().First(b => b.Title == "Cancel").PerformClick(null);
+
+            Assert.False(Directory.Exists(Path.Combine(library, "Week1", "game")));
+        }
+
         [Fact]
         public void RefreshLibraryMessageReloadsTheOutline()
         {
