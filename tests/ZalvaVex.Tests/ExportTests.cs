@@ -1,6 +1,8 @@
 using AppKit;
 using Xunit;
 using ZalvaVex.Core;
+using ZalvaVex.Core.Encoding;
+using ZalvaVex.Core.Models;
 using ZalvaVex.Mac;
 
 namespace ZalvaVex.Tests
@@ -27,8 +29,11 @@ namespace ZalvaVex.Tests
             sheet.View.Subviews.OfType<NSButton>().First(b => b.Title == "Start").PerformClick(null);
 
             var job = vc.EncodingJobs.Single();
+            string reported = null;
+            job.EncodingFinished += (s, e) => reported = e.File;
             MainWindow.RunUntil(() => job.ButtonText == "Remove");
             var file = Path.Combine(output, "Cutup.mp4");
+            Assert.Equal(file, reported);
             Assert.InRange(TestMedia.ProbeDuration(file), 2.9, 3.2);
             Assert.Contains("audio", TestMedia.Run("ffprobe", $"-v error -show_entries stream=codec_type -of csv=p=0 \"{file}\""));
             Assert.Equal(2, (await TempoFunctions.GetPlaysFromFile(file)).Count);
@@ -66,6 +71,81 @@ namespace ZalvaVex.Tests
             var part = Path.Combine(output, "Parts", "Parts.001.mp4");
             Assert.Equal("video", TestMedia.Run("ffprobe", $"-v error -show_entries stream=codec_type -of csv=p=0 \"{part}\"").Trim());
             Assert.False(File.Exists(Path.Combine(output, "Parts.mp4")));
+        }
+
+        [Fact]
+        public async Task CancelStopsARunningJobLeavesNoFileAndRemovesIt()
+        {
+            var folder = TestMedia.NewFolder();
+            var clip = TestMedia.Clip(folder, "long.mp4", 20);
+            var vc = MainWindow.Open(folder);
+            await vc.OpenPlaylist(new[] { clip, clip, clip });
+            var output = TestMedia.NewFolder();
+            vc.View.Subviews.OfType<NSButton>().First(b => b.Title == "Export...").PerformClick(null);
+            var sheet = (EncodingOptionsViewController)vc.PresentedViewControllers.Single();
+            sheet.Outlet<NSTextField>("folderPathTextBox").Edit(output);
+            sheet.Outlet<NSTextField>("playlistNameTextBox").Edit("Stopped");
+            sheet.View.Subviews.OfType<NSButton>().First(b => b.Title == "Start").PerformClick(null);
+            var job = vc.EncodingJobs.Single();
+            Core.Events.FileEncodedEventArgs finished = null;
+            job.EncodingFinished += (s, e) => finished = e;
+
+            MainWindow.RunUntil(() => job.StatusBody.StartsWith("Encoding frame") && job.CurrentValue > 0);
+            Assert.StartsWith("Encoding file", job.StatusTitle);
+            Assert.Equal(job.CurrentValue / job.MaxValue, job.PercentDone);
+            job.Cancel();
+            Assert.Empty(vc.EncodingJobs);
+
+            MainWindow.RunUntil(() => finished != null);
+            Assert.True(finished.Canceled);
+            Assert.Equal("", finished.File);
+            Assert.Empty(Directory.GetFileSystemEntries(output));
+        }
+    }
+
+    /// <summary>The ffmpeg argument strings that an EncodingJob builds for each clip, read from its private fields.</summary>
+    public class EncodingJobArgumentTests
+    {
+        static T Field<T>(EncodingJob job, string name) =>
+            (T)typeof(EncodingJob).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(job);
+
+        static List<Play> Plays(params string[] clips) =>
+            clips.Select((c, i) => new Play { PlayNumber = i + 1, Views = { new TempoMediaObject(c) { InPoint = 0, OutPoint = 1 } } }).ToList();
+
+        const string Video = "-c:v libx264 -vsync 1 -profile:v \"High\" -level:v \"4.0\" -b:v 8000000 -video_track_timescale 60000 -r 60000/1001 "
+            + "-coder 0 -pix_fmt yuv420p -x264-params keyint=30:scenecut=0:bframes=0:b-adapt=0:b-pyramid=0:ref=1 -f mp4 ";
+
+        [Fact]
+        public void OneSourceWithAudioKeepsAudioForAllAndInteropFixesTheVideo()
+        {
+            var folder = TestMedia.NewFolder();
+            var options = new EncodingOptions { UseInteropSpec = true };
+            var job = new EncodingJob(options, Plays(TestMedia.Clip(folder, "silent.mp4", 1, true), TestMedia.Clip(folder, "tone.mp4", 1)));
+
+            Assert.True(Field<bool>(job, "IncludeAudio"));
+            Assert.Equal("-hwaccel:v auto -dn -y -sn", Field<string>(job, "PreInputString"));
+            Assert.Equal("-c:a aac -b:a 192k -ar 48000 -ac 2 -async 48000 " + Video, Field<string>(job, "TranscodeString"));
+            Assert.Equal(120, Field<double>(job, "TotalFrames"), 0);
+
+            options.Profile = "Hi\"gh\\";
+            job.SetTranscodeString();
+            Assert.Contains("-profile:v \"High\" ", Field<string>(job, "TranscodeString"));
+        }
+
+        [Fact]
+        public void RemovedOrMissingAudioIsSkippedAndSourcesSetTheVideo()
+        {
+            var folder = TestMedia.NewFolder();
+            var options = new EncodingOptions { RemoveAudio = true, UseSoftwareEncoding = true };
+            var job = new EncodingJob(options, Plays(TestMedia.Clip(folder, "tone.mp4", 1)));
+
+            Assert.False(Field<bool>(job, "IncludeAudio"));
+            Assert.Equal(" -an -dn -y -sn", Field<string>(job, "PreInputString"));
+            Assert.StartsWith("-c:v libx264 -vsync 1 ", Field<string>(job, "TranscodeString"));
+            Assert.Contains("-video_track_timescale 25 -r 25/1 ", Field<string>(job, "TranscodeString"));
+            Assert.Equal((160, 120), (options.Width, options.Height));
+
+            Assert.False(Field<bool>(new EncodingJob(new EncodingOptions(), Plays(TestMedia.Clip(folder, "silent.mp4", 1, true))), "IncludeAudio"));
         }
     }
 }

@@ -146,15 +146,12 @@ namespace ZalvaVex.Mac.Models {
         
 		public void Cancel ()
 		{
-            if(ButtonText == "Remove")
+            if(ButtonText != "Remove")
             {
-                RemoveJob?.Invoke(this, new EventArgs());
-            }
-            else
-            {
+                // The job reports until it has cleaned up; EncodingJob_EncodingFinished lets it go.
                 EncodingJob.Cancel();
             }
-            DisposeEncodingJob();
+            RemoveJob?.Invoke(this, new EventArgs());
 		}
         
         public void Start ()
