@@ -144,7 +144,10 @@ namespace ZalvaVex.Tests
             var vc = MainWindow.Open(TestMedia.NewFolder(), "", new UserModel { LibrarySubscriptions = new List<string> { TestServices.LibraryId.ToString(), unknown } });
 
             MainWindow.RunUntil(() => output.ToString().Contains($"Error loading the library {unknown}") && vc.Row("film.mp4") != null);
+            await TempoFunctions.UploadFile(TestServices.LibraryId.ToString(), clip, "film2.mp4");
             Assert.Equal(new[] { "addlibraries", "refreshlibrary" }, vc.OpenMenu("Team Film"));
+            vc.Choose("refreshlibrary");
+            MainWindow.RunUntil(() => vc.Row("film2.mp4") != null);
             Assert.Equal(new[] { "open", "separator1", "download" }, vc.OpenMenu("film.mp4"));
             vc.Choose("download");
             MainWindow.RunUntil(() => vc.Row("film.mp4").IsDownloaded);
