@@ -212,6 +212,23 @@ namespace ZalvaVex.Tests
         }
 
         [Fact]
+        public void ImportOfAFolderWithoutDataIsReportedAndRemoved()
+        {
+            var library = Library(out _);
+            var game = ZipFolder();
+            File.Delete(Path.Combine(game, "game.tempo"));
+            var output = new StringWriter();
+            Console.SetOut(output);
+            var vc = MainWindow.Open(library, $"{game}\n\n");
+
+            vc.OpenMenu("Week1");
+            vc.Choose("importextractedzip");
+            MainWindow.RunUntil(() => output.ToString().Contains("The zip holds no .tempo data"));
+            Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+            Assert.False(Directory.Exists(Path.Combine(library, "Week1", "game")));
+        }
+
+        [Fact]
         public void RefreshLibraryMessageReloadsTheOutline()
         {
             var library = Library(out _);
