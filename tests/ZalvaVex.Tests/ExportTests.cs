@@ -43,7 +43,7 @@ namespace ZalvaVex.Tests
         }
     
         [Fact]
-        public async Task ExportAsSeveralFilesWithoutAudioAfterAnEmptyNameIsRefused()
+        public async Task ExportAsSeveralFilesWithoutAudioAfterBadNamesAreRefused()
         {
             var folder = TestMedia.NewFolder();
             var clip = TestMedia.Clip(folder, "game.mp4", 2);
@@ -59,6 +59,13 @@ namespace ZalvaVex.Tests
 
             Button("Start").PerformClick(null);
             Assert.Contains("You must specify a playlist name", printed.ToString());
+            Directory.CreateDirectory(Path.Combine(output, "Taken"));
+            foreach (var (name, refusal) in new[] { ("~cut", "utilizes the ~ character"), ("a/b", "check for invalid symbols"), ("Taken", "already exists in the destination") })
+            {
+                sheet.Outlet<NSTextField>("playlistNameTextBox").Edit(name);
+                Button("Start").PerformClick(null);
+                Assert.Contains(refusal, printed.ToString());
+            }
             Assert.Empty(vc.EncodingJobs);
             sheet.Outlet<NSTextField>("playlistNameTextBox").Edit("Parts");
             Button("Multiple files").PerformClick(null);
