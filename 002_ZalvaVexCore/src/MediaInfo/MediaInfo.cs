@@ -14,6 +14,17 @@ namespace ZalvaVex.Core.MediaInfo
         private const string MacInformTemplate = "Video;StreamStart|%StreamKind%\\nStreamCount|%StreamCount%\\nID|%ID%\\nFormat|%Format%\\nFormatProfile|%Format_Profile%\\nFormatSettingsCabac|%Format_Settings_CABAC%\\nFormatSettingsRefFrames|%Format_Settings_RefFrames%\\nFormatSettingsGOP|%Format_Settings_GOP%\\nCodecID|%CodecID%\\nDuration|%Duration/String3%\\nBitRateMode|%BitRate_Mode%\\nBitRate|%BitRate%\\nWidth|%Width%\\nHeight|%Height%\\nPixelAspectRatio|%PixelAspectRatio%\\nDisplayAspectRatio|%DisplayAspectRatio%\\nFrameRateMode|%FrameRate_Mode%\\nFrameRate_Num|%FrameRate_Num%\\nFrameRate_Den|%FrameRate_Den%\\nFrameRate/String|%FrameRate/String%\\nFrameRate|%FrameRate%\\nFrameCount|%FrameCount%\\nColorSpace|%ColorSpace%\\nChromaSubsampling|%ChromaSubsampling%\\nBitDepth|%BitDepth%\\nScanType|%ScanType%\\nTimeStampFirstFrame|%TimeStamp_FirstFrame%\\nTimeCodeFirstFrame|%TimeCode_FirstFrame%\\nGopOpenClosed|%Gop_OpenClosed%\\nStreamSize|%StreamSize%\\nStreamEnd|Video\\nAudio;StreamStart|%StreamKind%\\nStreamCount|%StreamCount%\\nID|%ID%\\nFormat|%Format%\\nDuration|%Duration%\\nBitRateMode|%BitRate_Mode%\\nBitRate|%BitRate%\\nChannels|%Channel(s)%\\nSamplingRate|%SamplingRate%\\nStreamSize|%StreamSize%\\nStreamEnd|Audio\\n";
 
 
+        // The command line reads one section inline; a template file, written once, holds one a line.
+        private static readonly Lazy<string> InformTemplateFile = new Lazy<string>(() =>
+        {
+            var template = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
+                ? WinInformTemplate
+                : MacInformTemplate;
+            var templateFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zalvavex-inform.txt");
+            System.IO.File.WriteAllText(templateFile, template.Replace("Audio;", "\nAudio;"));
+            return templateFile;
+        });
+
         private static string EscapeArgument(string value)
         {
             if (string.IsNullOrEmpty(value)) return string.Empty;
@@ -62,13 +73,7 @@ namespace ZalvaVex.Core.MediaInfo
         {
             try
             {
-                var template = RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
-                    ? WinInformTemplate
-                    : MacInformTemplate;
-                // The command line reads one section inline; a template file holds one a line.
-                var templateFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "zalvavex-inform.txt");
-                System.IO.File.WriteAllText(templateFile, template.Replace("Audio;", "\nAudio;"));
-                var arguments = $@"--Inform=""file://{templateFile}"" ""{EscapeArgument(fileName)}""";
+                var arguments = $@"--Inform=""file://{InformTemplateFile.Value}"" ""{EscapeArgument(fileName)}""";
 
 
                 var process = new Process
