@@ -291,8 +291,9 @@ namespace ZalvaVex.Mac
             {
                 return;
             }
+            var folder = ClickedItem.Item;
             var source = urls[0].Path;
-            var destination = Path.Combine(ClickedItem.Item.FullPath, Path.GetFileNameWithoutExtension(source));
+            var destination = Path.Combine(folder.FullPath, Path.GetFileNameWithoutExtension(source));
             if (Directory.Exists(destination))
             {
                 ShowAlertBox(NSAlertStyle.Warning, $"{Path.GetFileName(destination)} already exists", "Error");
@@ -319,7 +320,7 @@ namespace ZalvaVex.Mac
                     ?? throw new FileNotFoundException("The zip holds no .tempo data");
                 var json = File.ReadAllText(dataPath);
                 plays = json.Contains("\"FileVersion\"") ? TempoFunctions.LoadTempoTimecodeFile(json, dataPath) : TempoFunctions.LoadTempoFrameNumberFile(json, dataPath);
-                import = new ImportZipSegueData(source, destination, dataPath, plays.SelectMany(p => p.Views).Select(v => v.Camera).Distinct().ToList(), ClickedItem.Item.Id);
+                import = new ImportZipSegueData(source, destination, dataPath, plays.SelectMany(p => p.Views).Select(v => v.Camera).Distinct().ToList(), folder.Id);
             }
             catch (Exception ex)
             {
@@ -340,8 +341,7 @@ namespace ZalvaVex.Mac
                 {
                     play.Views = play.Views.OrderBy(v => sheet.Angles.IndexOf(v.Camera)).ToList();
                 }
-                var name = Path.GetFileName(import.DestinationPath);
-                TempoDataFile.SavePlaylist(new TempoDataFile(plays, Path.Combine(import.DestinationPath, "~" + name + ".tempo")));
+                TempoDataFile.SavePlaylist(new TempoDataFile(plays, Path.Combine(import.DestinationPath, "~" + Path.GetFileName(import.DestinationPath) + ".tempo")));
                 LoadLibrary();
             };
             sheet.SheetCanceled += (s, e) => Directory.Delete(import.DestinationPath, true);
