@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using AppKit;
 using AVFoundation;
 using AVKit;
+using CoreFoundation;
 using CoreMedia;
 using Foundation;
 using GameController;
@@ -66,6 +67,9 @@ namespace ZalvaVex.Mac
         [Outlet]
         public NSTableView FilterTableView { get; set; }
 
+        [Outlet]
+        public NSTableView EncodingJobsTableView { get; set; }
+
         public ViewController(IntPtr handle) : base(handle)
         {
         }
@@ -77,6 +81,13 @@ namespace ZalvaVex.Mac
             try
             {
                 VideoPlayer.Player = new AVPlayer();
+                VideoPlayer.Player.AddPeriodicTimeObserver(new CMTime(1, 10), DispatchQueue.MainQueue, time =>
+                {
+                    if (VideoProgressSlider.ShouldUpdateSliderValue && TimeRangePlayDictionary.TryGetValue(CurrentMediaObjectId, out var range))
+                    {
+                        VideoProgressSlider.DoubleValue = time.Seconds - range.Start.Seconds;
+                    }
+                });
 
                 systemTreeDataSource = new SystemTreeDataSource();
                 SystemTreeOutlineView.DataSource = systemTreeDataSource;
@@ -93,6 +104,9 @@ namespace ZalvaVex.Mac
                 FilterTableView.DataSource = filterColumnDataSource;
                 FilterTableView.Delegate = new FilterColumnDelegate(this, filterColumnDataSource);
                 FilterView.Menu = new NSMenu { Delegate = new FilterMenuDelegate(playlistDataSource) };
+
+                EncodingJobsTableView.DataSource = new EncodingJobsDataSource(EncodingJobs);
+                EncodingJobsTableView.Delegate = new EncodingJobsDelegate(EncodingJobs);
 
                 TempoMessenger.Register("mainviewcontroller", MessageReceived);
 
@@ -220,6 +234,10 @@ namespace ZalvaVex.Mac
                     if (item.DocumentType == ObjectType.Folder || item.IsZip)
                     {
                         TempoFunctions.MoveDirectory(item.FullPath, destination);
+                        if (item.IsZip)
+                        {
+                            File.Move(Path.Combine(destination, "~" + item.Name + ".tempo"), Path.Combine(destination, "~" + sheet.DialogResult + ".tempo"));
+                        }
                     }
                     else
                     {
@@ -238,14 +256,14 @@ namespace ZalvaVex.Mac
         [Action("DeleteAction:")]
         void DeleteAction(NSObject sender)
         {
-            var item = ClickedItem.Item;
-            if (ShowAlertBox(NSAlertStyle.Warning, $"Delete {item.Name}? This cannot be undone.", "Delete", AlertButtons.YesNo) != AlertResult.Yes)
+            var items = SelectedItems.Contains(ClickedItem) ? SelectedItems.Select(i => i.Item).ToList() : new List<DisplayItem> { ClickedItem.Item };
+            if (ShowAlertBox(NSAlertStyle.Warning, $"Delete {string.Join(", ", items.Select(i => i.Name))}? This cannot be undone.", "Delete", AlertButtons.YesNo) != AlertResult.Yes)
             {
                 return;
             }
             try
             {
-                TempoFunctions.DeleteObject(item);
+                items.ForEach(TempoFunctions.DeleteObject);
                 LoadLibrary();
             }
             catch (Exception ex)
@@ -318,8 +336,7 @@ namespace ZalvaVex.Mac
                 }
                 var dataPath = Directory.GetFiles(destination, "*.tempo", SearchOption.AllDirectories).FirstOrDefault()
                     ?? throw new FileNotFoundException("The zip holds no .tempo data");
-                var json = File.ReadAllText(dataPath);
-                plays = json.Contains("\"FileVersion\"") ? TempoFunctions.LoadTempoTimecodeFile(json, dataPath) : TempoFunctions.LoadTempoFrameNumberFile(json, dataPath);
+                plays = LoadZipPlays(dataPath);
                 import = new ImportZipSegueData(source, destination, dataPath, plays.SelectMany(p => p.Views).Select(v => v.Camera).Distinct().ToList(), folder.Id);
             }
             catch (Exception ex)
@@ -346,6 +363,13 @@ namespace ZalvaVex.Mac
             };
             sheet.SheetCanceled += (s, e) => Directory.Delete(import.DestinationPath, true);
             PresentViewControllerAsSheet(sheet);
+        }
+
+        /// <summary>The plays of a zip's .tempo data, in whichever of its two formats it is saved.</summary>
+        static List<Play> LoadZipPlays(string dataPath)
+        {
+            var json = File.ReadAllText(dataPath);
+            return json.Contains("\"FileVersion\"") ? TempoFunctions.LoadTempoTimecodeFile(json, dataPath) : TempoFunctions.LoadTempoFrameNumberFile(json, dataPath);
         }
 
         [Action("RefreshLibraryAction:")]
@@ -389,7 +413,8 @@ namespace ZalvaVex.Mac
                 var plays = new List<Play>();
                 foreach (var file in files)
                 {
-                    plays.AddRange(await TempoFunctions.GetPlaysFromFile(file));
+                    // An imported zip is a folder whose plays are in its ~<name>.tempo
+                    plays.AddRange(Directory.Exists(file) ? LoadZipPlays(Path.Combine(file, "~" + Path.GetFileName(file) + ".tempo")) : await TempoFunctions.GetPlaysFromFile(file));
                 }
                 LoadPlaylist(plays);
             }
@@ -420,8 +445,7 @@ namespace ZalvaVex.Mac
             LoadColumns();
             if (plays.Any())
             {
-                playlistDelegate.isMouseChange = true;
-                PlaylistTableView.SelectRow(0, false);
+                _ = SeekToView(playlistDataSource.Plays[0].Views[0].MediaId);
             }
         }
 
@@ -488,6 +512,15 @@ namespace ZalvaVex.Mac
             }
         }
 
+        [Action("VideoSliderAction:")]
+        async void VideoSliderAction(NSObject sender)
+        {
+            if (TimeRangePlayDictionary.TryGetValue(CurrentMediaObjectId, out var range))
+            {
+                await VideoPlayer.Player.SeekAsync(CMTime.Add(range.Start, CMTime.FromSeconds(VideoProgressSlider.DoubleValue, 600)), CMTime.Zero, CMTime.Zero);
+            }
+        }
+
         [Action("NextViewAction:")]
         async void NextViewAction(NSObject sender) => await SeekToView(playlistDataSource.GetMediaIdOfNextView(CurrentMediaObjectId));
 
@@ -523,15 +556,36 @@ namespace ZalvaVex.Mac
             {
                 return;
             }
-            var range = TimeRangePlayDictionary[view.MediaId];
-            var sourceTime = view.InPoint + VideoPlayer.Player.CurrentTime.Seconds - range.Start.Seconds;
             var plays = playlistDataSource._plays.Select(p => p.ConvertToWinPlay()).ToList();
-            plays.Add(TempoFunctions.CreateNewEvent(sourceTime, view.Source));
+            plays.Add(TempoFunctions.CreateNewEvent(SourceTime(view), view.Source));
+            SaveAndReloadEvents(plays);
+        }
+
+        /// <summary>The out point of the selected row's event at the player's time in the current view's source; the plays are saved and reloaded.</summary>
+        [Action("MarkOutAction:")]
+        void MarkOutAction(NSObject sender)
+        {
+            var view = CurrentPlay?.Views.FirstOrDefault(v => v.MediaId == CurrentMediaObjectId);
+            if (!CanCreateEvents || view == null || PlaylistTableView.SelectedRow < 0)
+            {
+                return;
+            }
+            playlistDataSource.Plays[(int)PlaylistTableView.SelectedRow].Views[0].OutPoint = SourceTime(view);
+            SaveAndReloadEvents(playlistDataSource._plays.Select(p => p.ConvertToWinPlay()).ToList());
+        }
+
+        double SourceTime(TempoMediaObject view) => view.InPoint + VideoPlayer.Player.CurrentTime.Seconds - TimeRangePlayDictionary[view.MediaId].Start.Seconds;
+
+        /// <summary>Renumbers, saves and reloads the plays; the player stays at its place in the current view.</summary>
+        void SaveAndReloadEvents(List<Play> plays)
+        {
+            var mediaId = CurrentMediaObjectId;
+            var offset = CMTime.FromSeconds(VideoPlayer.Player.CurrentTime.Seconds - TimeRangePlayDictionary[mediaId].Start.Seconds, 600);
             plays = TempoFunctions.RenameAndRenumberPlays(plays);
             TempoFunctions.SavePlaylist(plays);
-            var time = VideoPlayer.Player.CurrentTime;
             LoadPlaylist(plays);
-            VideoPlayer.Player.Seek(time);
+            CurrentMediaObjectId = mediaId;
+            VideoPlayer.Player.Seek(CMTime.Add(TimeRangePlayDictionary[mediaId].Start, offset));
         }
 
         #endregion
@@ -539,6 +593,19 @@ namespace ZalvaVex.Mac
         #region Header menu and filter
 
         MacTempoColumn HeaderMenuColumn => PlaylistTableView.TableColumns()[(int)((PlaylistMenuDelegate)PlaylistTableView.HeaderView.Menu.Delegate).ClickedColumn] as MacTempoColumn;
+
+        [Action("SortAscendingAction:")]
+        void SortAscendingAction(NSObject sender) => SortHeaderMenuColumn(true);
+
+        [Action("SortDescendingAction:")]
+        void SortDescendingAction(NSObject sender) => SortHeaderMenuColumn(false);
+
+        /// <summary>Sorts by the header menu's column as a click on its header does.</summary>
+        void SortHeaderMenuColumn(bool ascending)
+        {
+            var key = HeaderMenuColumn.SortDescriptorPrototype.Key;
+            PlaylistTableView.SortDescriptors = new[] { new NSSortDescriptor(key, ascending) }.Concat(PlaylistTableView.SortDescriptors.Where(d => d.Key != key)).ToArray();
+        }
 
         [Action("ClearSortAction:")]
         void ClearSortAction(NSObject sender)
@@ -620,7 +687,16 @@ namespace ZalvaVex.Mac
         public void StartEncodingJob(EncodingJobViewModel job)
         {
             EncodingJobs.Add(job);
-            job.RemoveJob += (s, e) => EncodingJobs.Remove(job);
+            foreach (var key in new[] { "StatusTitle", "StatusBody", "PercentDone", "ButtonText" })
+            {
+                job.AddObserver(key, NSKeyValueObservingOptions.New, change => EncodingJobsTableView.ReloadData());
+            }
+            job.RemoveJob += (s, e) =>
+            {
+                EncodingJobs.Remove(job);
+                EncodingJobsTableView.ReloadData();
+            };
+            EncodingJobsTableView.ReloadData();
             job.EncodingFinished += (s, e) => Logger.Info($"Encoding finished: {e.File}{(e.Canceled ? " (canceled)" : "")}");
             Task.Run(job.Start);
         }
@@ -631,8 +707,7 @@ namespace ZalvaVex.Mac
 
         void ConnectController(GCController controller)
         {
-            if (TempoSettings.DefaultRemote != RemoteType.Xbox || Remote != null
-                || (!string.IsNullOrEmpty(TempoSettings.DefaultControllerName) && controller.VendorName != TempoSettings.DefaultControllerName))
+            if (Remote != null)
             {
                 return;
             }

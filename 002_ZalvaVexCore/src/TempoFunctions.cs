@@ -391,7 +391,7 @@ namespace ZalvaVex.Core
                 //Add root files
                 foreach (var item in rootFiles.GetFiles())
                 {
-                    if (IsSupportedFile(item.Extension))
+                    if (IsSupportedFile(item.Extension) && !item.Name.StartsWith("._"))
                     {
                         results.Add(new DisplayItem(Guid.NewGuid(), library.Id, item.FullName, ObjectType.File) { IsDownloaded = true });
                     }

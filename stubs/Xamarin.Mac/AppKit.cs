@@ -181,6 +181,13 @@ namespace AppKit
         public NSSlider(IntPtr handle) : base(handle) { }
         public double MinValue { get; set; }
         public double MaxValue { get; set; } = 1;
+
+        /// <summary>Headless drag: the knob goes to the event's X, as a value, and the action is sent.</summary>
+        public override void MouseDown(NSEvent theEvent)
+        {
+            DoubleValue = theEvent.LocationInWindow.X;
+            PerformClick(this);
+        }
     }
 
     public class NSProgressIndicator : NSView
@@ -188,6 +195,7 @@ namespace AppKit
         public NSProgressIndicator() { }
         public NSProgressIndicator(IntPtr handle) : base(handle) { }
         public bool Animating { get; private set; }
+        public bool Indeterminate { get; set; } = true;
         public double DoubleValue { get; set; }
         public double MaxValue { get; set; } = 100;
         public void StartAnimation(NSObject sender) => Animating = true;

@@ -33,6 +33,10 @@ namespace Foundation
 
     public class NSCoder : NSObject { }
 
+    [Flags] public enum NSKeyValueObservingOptions { New = 1, Old = 2 }
+
+    public class NSObservedChange { }
+
     public class NSObject : IDisposable
     {
         static long lastHandle;
@@ -47,12 +51,16 @@ namespace Foundation
         public void BeginInvokeOnMainThread(Action action) => AppKit.NSApplication.MainLoop.Post(action);
 
         /// <summary>Key-value observing: observers added with AddObserver hear each change.</summary>
-        readonly List<(string Key, Action<NSObject> Observer)> observers = new List<(string, Action<NSObject>)>();
-        public void AddObserver(string key, Action<NSObject> observer) => observers.Add((key, observer));
+        readonly List<(string Key, Action<NSObservedChange> Observer)> observers = new List<(string, Action<NSObservedChange>)>();
+        public IDisposable AddObserver(string key, NSKeyValueObservingOptions options, Action<NSObservedChange> observer)
+        {
+            observers.Add((key, observer));
+            return null;
+        }
         public void WillChangeValue(string key) { }
         public void DidChangeValue(string key)
         {
-            foreach (var o in observers.Where(o => o.Key == key).ToList()) o.Observer(this);
+            foreach (var o in observers.Where(o => o.Key == key).ToList()) o.Observer(new NSObservedChange());
         }
 
         public virtual void Dispose() { }

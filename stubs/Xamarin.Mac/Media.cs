@@ -26,6 +26,15 @@ namespace CoreGraphics
     }
 }
 
+namespace CoreFoundation
+{
+    /// <summary>Headless: work for the main queue runs at once.</summary>
+    public class DispatchQueue
+    {
+        public static DispatchQueue MainQueue { get; } = new DispatchQueue();
+    }
+}
+
 namespace CoreMedia
 {
     public struct CMTime
@@ -87,8 +96,26 @@ namespace AVFoundation
 
     public class AVPlayer : NSObject
     {
+        readonly List<Action<CMTime>> timeObservers = new List<Action<CMTime>>();
+        CMTime currentTime = CMTime.Zero;
         public AVPlayerItem CurrentItem { get; private set; }
-        public CMTime CurrentTime { get; private set; } = CMTime.Zero;
+
+        /// <summary>The player renders nothing and its time moves only when set, so time observers hear each change.</summary>
+        public CMTime CurrentTime
+        {
+            get => currentTime;
+            private set
+            {
+                currentTime = value;
+                timeObservers.ForEach(o => o(value));
+            }
+        }
+
+        public NSObject AddPeriodicTimeObserver(CMTime interval, CoreFoundation.DispatchQueue queue, Action<CMTime> handler)
+        {
+            timeObservers.Add(handler);
+            return new NSObject();
+        }
         public float Rate { get; set; }
         public bool Muted { get; set; }
         public float Volume { get; set; } = 1;

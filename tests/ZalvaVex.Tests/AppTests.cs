@@ -119,18 +119,23 @@ namespace ZalvaVex.Tests
         }
 
         [Fact]
-        public void DeleteAsksFirst()
+        public void DeleteAsksFirstAndTakesTheWholeSelection()
         {
+            var output = new StringWriter();
+            Console.SetOut(output);
             var vc = MainWindow.Open(Library(out var clip), "No\nYes\n");
 
             vc.OpenMenu("game.mp4");
             vc.Choose("delete");
             NSApplication.MainLoop.Run();
             Assert.True(File.Exists(clip));
-            vc.OpenMenu("game.mp4");
+            vc.OpenMenu("game.mp4", "practice.mp4");
             vc.Choose("delete");
             MainWindow.RunUntil(() => !File.Exists(clip));
-            Assert.Null(vc.Row("game.mp4"));
+            Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+            Assert.Contains("Delete game.mp4, practice.mp4?", output.ToString());
+            Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(clip)));
+            Assert.Null(vc.Row("practice.mp4"));
         }
 
         [Fact]
@@ -196,6 +201,24 @@ namespace ZalvaVex.Tests
             Assert.All(plays, p => Assert.Equal(new[] { "Wide", "Tight" }, p.Views.Select(v => v.Camera)));
             Assert.Equal(Path.Combine(library, "Week1", "game", "wide.mp4"), plays[0].Views[0].Source);
             Assert.True(vc.Row("game").Item.IsZip);
+
+            void OpenZip(string name)
+            {
+                vc.OpenMenu(name);
+                vc.Choose("open");
+                var sources = new[] { "wide", "tight", "wide", "tight" }.Select(f => Path.Combine(library, "Week1", name, f + ".mp4"));
+                MainWindow.RunUntil(() => (vc.VideoPlayer.Player.CurrentItem?.Asset as AVFoundation.AVMutableComposition)?.Segments.Select(s => s.Asset.Url.Path).SequenceEqual(sources) == true);
+                Assert.Equal(2, (int)vc.PlaylistTableView.RowCount);
+            }
+            OpenZip("game");
+            vc.OpenMenu("game");
+            vc.Choose("rename");
+            MainWindow.RunUntil(() => vc.PresentedViewControllers.Any());
+            var renameSheet = (SheetViewController)vc.PresentedViewControllers[0];
+            renameSheet.Outlet<NSTextField>("DialogResultTextBox").Edit("scrimmage");
+            renameSheet.View.Subviews.OfType<NSButton>().First(b => b.Title == "OK").PerformClick(null);
+            Assert.True(vc.Row("scrimmage").Item.IsZip);
+            OpenZip("scrimmage");
         }
 
         [Fact]
@@ -234,11 +257,15 @@ namespace ZalvaVex.Tests
             var library = Library(out _);
             var vc = MainWindow.Open(library);
             Directory.CreateDirectory(Path.Combine(library, "Week2"));
+            File.Copy(Path.Combine(library, "Week1", "practice.mp4"), Path.Combine(library, "root.mp4"));
+            File.WriteAllText(Path.Combine(library, "._root.mp4"), "macOS metadata");
             Assert.Null(vc.Row("Week2"));
 
             TempoMessenger.SendNotification(this, new Message(Command.RefreshLibrary, null), "mainviewcontroller");
 
             Assert.NotNull(vc.Row("Week2"));
+            Assert.NotNull(vc.Row("root.mp4"));
+            Assert.Null(vc.Row("._root.mp4"));
         }
     }
 }

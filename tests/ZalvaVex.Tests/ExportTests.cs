@@ -9,12 +9,15 @@ namespace ZalvaVex.Tests
 {
     public class ExportTests
     {
+        /// <summary>The jobs table's button of the only job.</summary>
+        static NSButton JobButton(ViewController vc) => (NSButton)vc.EncodingJobsTableView.GetView(3, 0, true);
+
         [Fact]
         public async Task ExportAsOneFileGivesTheClipsInOrderWithPlaylistAndData()
         {
             var folder = TestMedia.NewFolder();
-            var first = TestMedia.Clip(folder, "first.mp4", 2);
-            var second = TestMedia.Clip(folder, "second.mp4", 1);
+            var first = TestMedia.Clip(folder, "first.mp4", 12);
+            var second = TestMedia.Clip(folder, "second.mp4", 6);
             var vc = MainWindow.Open(folder);
             await vc.OpenPlaylist(new[] { first, second });
             vc.PlaylistDataSource.Plays[0].PlayData["Down"] = 2L;
@@ -28,18 +31,17 @@ namespace ZalvaVex.Tests
             sheet.View.Subviews.OfType<NSButton>().First(b => b.Title == "Choose...").PerformClick(null);
             sheet.View.Subviews.OfType<NSButton>().First(b => b.Title == "Start").PerformClick(null);
 
-            var job = vc.EncodingJobs.Single();
-            string reported = null;
-            job.EncodingFinished += (s, e) => reported = e.File;
-            MainWindow.RunUntil(() => job.ButtonText == "Remove");
             var file = Path.Combine(output, "Cutup.mp4");
-            Assert.Equal(file, reported);
-            Assert.InRange(TestMedia.ProbeDuration(file), 2.9, 3.2);
+            double? probed = null;
+            vc.EncodingJobs.Single().EncodingFinished += (s, e) => probed = TestMedia.ProbeDuration(e.File);
+            MainWindow.RunUntil(() => JobButton(vc).Title == "Remove");
+            Assert.Equal(new[] { "Finished" }, vc.EncodingJobsTableView.Cells("StatusTitle"));
+            Assert.InRange(probed.Value, 17.9, 18.2);
             Assert.Contains("audio", TestMedia.Run("ffprobe", $"-v error -show_entries stream=codec_type -of csv=p=0 \"{file}\""));
             Assert.Equal(2, (await TempoFunctions.GetPlaysFromFile(file)).Count);
             Assert.Equal(new[] { "Down", "2", "" }, File.ReadAllLines(Path.Combine(output, "Cutup.csv")).Select(l => l.Split(',')[0]));
-            job.Cancel();
-            Assert.Empty(vc.EncodingJobs);
+            JobButton(vc).PerformClick(null);
+            Assert.Equal(0, (int)vc.EncodingJobsTableView.RowCount);
         }
     
         [Fact]
@@ -73,8 +75,7 @@ namespace ZalvaVex.Tests
             Button("Start").PerformClick(null);
             Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
 
-            var job = vc.EncodingJobs.Single();
-            MainWindow.RunUntil(() => job.ButtonText == "Remove");
+            MainWindow.RunUntil(() => JobButton(vc).Title == "Remove");
             var part = Path.Combine(output, "Parts", "Parts.001.mp4");
             Assert.Equal("video", TestMedia.Run("ffprobe", $"-v error -show_entries stream=codec_type -of csv=p=0 \"{part}\"").Trim());
             Assert.False(File.Exists(Path.Combine(output, "Parts.mp4")));
@@ -96,12 +97,14 @@ namespace ZalvaVex.Tests
             var job = vc.EncodingJobs.Single();
             Core.Events.FileEncodedEventArgs finished = null;
             job.EncodingFinished += (s, e) => finished = e;
+            var jobs = vc.EncodingJobsTableView;
 
-            MainWindow.RunUntil(() => job.StatusBody.StartsWith("Encoding frame") && job.CurrentValue > 0);
-            Assert.StartsWith("Encoding file", job.StatusTitle);
-            Assert.Equal(job.CurrentValue / job.MaxValue, job.PercentDone);
-            job.Cancel();
-            Assert.Empty(vc.EncodingJobs);
+            MainWindow.RunUntil(() => jobs.Cells("StatusBody")[0].StartsWith("Encoding frame") && ((NSProgressIndicator)jobs.GetView(2, 0, true)).DoubleValue > 0);
+            Assert.StartsWith("Encoding file", jobs.Cells("StatusTitle")[0]);
+            Assert.Equal(job.CurrentValue / job.MaxValue, ((NSProgressIndicator)jobs.GetView(2, 0, true)).DoubleValue);
+            Assert.Equal("Cancel", JobButton(vc).Title);
+            JobButton(vc).PerformClick(null);
+            Assert.Equal(0, (int)jobs.RowCount);
 
             MainWindow.RunUntil(() => finished != null);
             Assert.True(finished.Canceled);

@@ -100,8 +100,13 @@ namespace ZalvaVex.Tests
             table.ClickHeader(down);
             Assert.Equal(new[] { "game.003", "game.001", "game.002" }, table.Cells("Name"));
 
-            var menu = table.HeaderView.MenuForEvent(new NSEvent { LocationInWindow = new CGPoint(Column(table, "Down"), 0) });
-            menu.PerformActionForItem(2);
+            NSMenu HeaderMenu(string column) => table.HeaderView.MenuForEvent(new NSEvent { LocationInWindow = new CGPoint(Column(table, column), 0) });
+            HeaderMenu("Call").PerformActionForItem(1);
+            Assert.Equal(new[] { "game.002", "game.003", "game.001" }, table.Cells("Name"));
+            Assert.Equal(("Call", false), (table.SortDescriptors.Single().Key, table.SortDescriptors.Single().Ascending));
+            HeaderMenu("Down").PerformActionForItem(0);
+            Assert.Equal(new[] { "game.001", "game.003", "game.002" }, table.Cells("Name"));
+            HeaderMenu("Down").PerformActionForItem(2);
             Assert.Equal(new[] { "game.001", "game.002", "game.003" }, table.Cells("Name"));
         }
 
@@ -170,6 +175,29 @@ namespace ZalvaVex.Tests
         }
 
         [Fact]
+        public async Task SliderSeeksInTheViewAndASecondPlaylistStartsAtItsFirstView()
+        {
+            var (vc, clip) = await OpenPlaylist();
+            var slider = vc.VideoProgressSlider;
+            vc.PlaylistTableView.ClickRow(1);
+            MainWindow.RunUntil(() => vc.VideoPlayer.Player.CurrentTime.Seconds > 1.5);
+
+            slider.MouseDown(new NSEvent { LocationInWindow = new CGPoint(0.75, 0) });
+            Assert.Equal(1.5 + 0.75, vc.VideoPlayer.Player.CurrentTime.Seconds, 3);
+            vc.VideoPlayer.Player.Seek(CoreMedia.CMTime.FromSeconds(2, 600));
+            Assert.Equal(0.5, slider.DoubleValue, 3);
+
+            var second = TestMedia.Clip(TestMedia.NewFolder(), "scout.mp4", 4, silent: true);
+            vc.PlaylistTableView.ClickRow(0);
+            await vc.OpenPlaylist(new[] { second, clip });
+            Assert.StartsWith("00:00:04", vc.DurationLabel.StringValue);
+            Assert.Equal(4, slider.MaxValue, 0);
+            vc.View.Subviews.OfType<NSButton>().First(b => b.Title == "Next View").PerformClick(null);
+            MainWindow.RunUntil(() => vc.PlaylistTableView.SelectedRow == 1);
+            Assert.Equal("00:00:01.000", vc.DurationLabel.StringValue);
+        }
+
+        [Fact]
         public async Task CreateEventsAddsAnEventAtThePlayerTimeAndRenumbers()
         {
             var (vc, clip) = await OpenPlaylist();
@@ -185,6 +213,20 @@ namespace ZalvaVex.Tests
             Assert.Equal(0.25, saved[1].Views[0].InPoint, 3);
             Assert.Equal(-1, saved[1].Views[0].OutPoint);
             Assert.Equal("Set Out Point", vc.PlaylistTableView.Cells("MarkOut")[1]);
+
+            vc.PlaylistTableView.ClickRow(1);
+            vc.VideoPlayer.Player.Seek(CoreMedia.CMTime.FromSeconds(0.75, 600));
+            buttons.First(b => b.Title == "Mark Out").PerformClick(null);
+            saved = await TempoFunctions.GetPlaysFromFile(clip);
+            Assert.Equal(0.75, saved[1].Views[0].OutPoint, 3);
+            Assert.Equal(new[] { "00:00:00.750", "00:00:00.500" }, new[] { "MarkOut", "Duration" }.Select(c => vc.PlaylistTableView.Cells(c)[1]));
+
+            buttons.First(b => b.Title == "Create Events").PerformClick(null);
+            vc.PlaylistTableView.ClickRow(1);
+            var range = vc.TimeRangePlayDictionary[vc.CurrentMediaObjectId];
+            var segment = ((AVFoundation.AVMutableComposition)vc.VideoPlayer.Player.CurrentItem.Asset).Segments.Single(s => s.At.Seconds == range.Start.Seconds && s.Source.Duration.Seconds > 0);
+            Assert.Equal((0.25, 0.5), (segment.Source.Start.Seconds, segment.Source.Duration.Seconds));
+            Assert.Equal(0.5, vc.VideoProgressSlider.MaxValue, 3);
         }
     }
 

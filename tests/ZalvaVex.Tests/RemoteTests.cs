@@ -1,7 +1,6 @@
 using GameController;
 using Xunit;
 using ZalvaVex.Core;
-using ZalvaVex.Core.Enumerators;
 using ZalvaVex.Core.Models;
 using ZalvaVex.Mac.Models;
 
@@ -17,7 +16,6 @@ namespace ZalvaVex.Tests
             var plays = new[] { 0.0, 1.0 }.Select(start => TempoFunctions.CreateNewEvent(start, clip)).ToList();
             plays.ForEach(p => { p.Views[0].OutPoint = p.Views[0].InPoint + 1; p.Views.Add(new TempoMediaObject(clip) { InPoint = 2, OutPoint = 3 }); });
             TempoFunctions.SavePlaylist(TempoFunctions.RenameAndRenumberPlays(plays));
-            TempoSettings.DefaultRemote = RemoteType.Xbox;
             var vc = MainWindow.Open(folder);
             await vc.OpenPlaylist(new[] { clip });
             var controller = new GCController();
@@ -52,7 +50,6 @@ namespace ZalvaVex.Tests
             finally
             {
                 GCController.Disconnect(controller);
-                TempoSettings.DefaultRemote = RemoteType.None;
             }
             MainWindow.RunUntil(() => vc.Remote == null);
         }

@@ -671,6 +671,10 @@ namespace ZalvaVex.Core.Encoding
 
                         }
                     }
+
+                    // The joined file is complete only once ffmpeg has written the rest of its output and exited.
+                    process.StandardError.BaseStream.CopyTo( Stream.Null );
+                    process.WaitForExit();
                 }
                 catch( Exception )
                 {
