@@ -591,7 +591,7 @@ namespace ZalvaVex.Mac
 								var sorted = new List<FilterColumnData>();
 								foreach (var item in sortedValues)
 								{
-									sorted.Add(filterDialogData.FirstOrDefault(x => x.Value == item.ToString()));
+									sorted.Add(filterDialogData.FirstOrDefault(x => Convert.ToDouble(x.Value) == item && !sorted.Contains(x)));
 								}
 								filterDialogData = sorted;
 								break;
@@ -605,7 +605,7 @@ namespace ZalvaVex.Mac
 								var sortedTime = new List<FilterColumnData>();
 								foreach (var item in sortedTimeValues)
 								{
-									sortedTime.Add(filterDialogData.FirstOrDefault(x => x.Value == item.ToString()));
+									sortedTime.Add(filterDialogData.FirstOrDefault(x => Convert.ToInt32(x.Value) == item && !sortedTime.Contains(x)));
 								}
 								filterDialogData = sortedTime;
 								break;

@@ -127,6 +127,16 @@ namespace ZalvaVex.Tests
             Assert.True(menu.Items[5].Enabled);
             menu.PerformActionForItem(5);
             Assert.Equal(3, (int)table.RowCount);
+
+            table.ClickRow(0);
+            ((NSTextField)table.GetView(Column(table, "Hang Time"), 0, true)).Edit("10");
+            table.ClickRow(1);
+            ((NSTextField)table.GetView(Column(table, "Hang Time"), 1, true)).Edit("3.50");
+            table.HeaderView.MenuForEvent(new NSEvent { LocationInWindow = new CGPoint(Column(table, "Hang Time"), 0) }).PerformActionForItem(4);
+            Assert.Equal(new[] { "(All)", "(Empty)", "(Not Empty)", "3.50", "10" }, vc.FilterTableView.Cells("ValueColumn"));
+            ((NSTextField)table.GetView(Column(table, "Down"), 1, true)).Edit("07");
+            table.HeaderView.MenuForEvent(new NSEvent { LocationInWindow = new CGPoint(Column(table, "Down"), 0) }).PerformActionForItem(4);
+            Assert.Equal(new[] { "(All)", "(Not Empty)", "1", "3", "07" }, vc.FilterTableView.Cells("ValueColumn"));
         }
 
         [Fact]
