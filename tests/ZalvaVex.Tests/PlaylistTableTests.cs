@@ -36,6 +36,8 @@ namespace ZalvaVex.Tests
 
         static int Column(NSTableView table, string id) => Array.FindIndex(table.TableColumns(), c => c.Identifier == id);
 
+        static NSMenu HeaderMenu(NSTableView table, string column) => table.HeaderView.MenuForEvent(new NSEvent { LocationInWindow = new CGPoint(Column(table, column), 0) });
+
         [Fact]
         public async Task ColumnsComeFromTheSavedFieldsPlusUndefinedOnes()
         {
@@ -100,13 +102,12 @@ namespace ZalvaVex.Tests
             table.ClickHeader(down);
             Assert.Equal(new[] { "game.003", "game.001", "game.002" }, table.Cells("Name"));
 
-            NSMenu HeaderMenu(string column) => table.HeaderView.MenuForEvent(new NSEvent { LocationInWindow = new CGPoint(Column(table, column), 0) });
-            HeaderMenu("Call").PerformActionForItem(1);
+            HeaderMenu(table, "Call").PerformActionForItem(1);
             Assert.Equal(new[] { "game.002", "game.003", "game.001" }, table.Cells("Name"));
             Assert.Equal(("Call", false), (table.SortDescriptors.Single().Key, table.SortDescriptors.Single().Ascending));
-            HeaderMenu("Down").PerformActionForItem(0);
+            HeaderMenu(table, "Down").PerformActionForItem(0);
             Assert.Equal(new[] { "game.001", "game.003", "game.002" }, table.Cells("Name"));
-            HeaderMenu("Down").PerformActionForItem(2);
+            HeaderMenu(table, "Down").PerformActionForItem(2);
             Assert.Equal(new[] { "game.001", "game.002", "game.003" }, table.Cells("Name"));
         }
 
@@ -115,7 +116,7 @@ namespace ZalvaVex.Tests
         {
             var (vc, _) = await OpenPlaylist();
             var table = vc.PlaylistTableView;
-            var menu = table.HeaderView.MenuForEvent(new NSEvent { LocationInWindow = new CGPoint(Column(table, "Call"), 0) });
+            var menu = HeaderMenu(table, "Call");
             menu.PerformActionForItem(4);
 
             Assert.Equal(new[] { "(All)", "(Not Empty)", "Pass", "Run" }, vc.FilterTableView.Cells("ValueColumn"));
@@ -123,7 +124,7 @@ namespace ZalvaVex.Tests
             vc.FilterView.Subviews.OfType<NSButton>().Single().PerformClick(null);
             Assert.Equal(new[] { "game.002", "game.003" }, table.Cells("Name"));
 
-            menu = table.HeaderView.MenuForEvent(new NSEvent { LocationInWindow = new CGPoint(Column(table, "Call"), 0) });
+            menu = HeaderMenu(table, "Call");
             Assert.True(menu.Items[5].Enabled);
             menu.PerformActionForItem(5);
             Assert.Equal(3, (int)table.RowCount);
@@ -132,10 +133,10 @@ namespace ZalvaVex.Tests
             ((NSTextField)table.GetView(Column(table, "Hang Time"), 0, true)).Edit("10");
             table.ClickRow(1);
             ((NSTextField)table.GetView(Column(table, "Hang Time"), 1, true)).Edit("3.50");
-            table.HeaderView.MenuForEvent(new NSEvent { LocationInWindow = new CGPoint(Column(table, "Hang Time"), 0) }).PerformActionForItem(4);
+            HeaderMenu(table, "Hang Time").PerformActionForItem(4);
             Assert.Equal(new[] { "(All)", "(Empty)", "(Not Empty)", "3.50", "10" }, vc.FilterTableView.Cells("ValueColumn"));
             ((NSTextField)table.GetView(Column(table, "Down"), 1, true)).Edit("07");
-            table.HeaderView.MenuForEvent(new NSEvent { LocationInWindow = new CGPoint(Column(table, "Down"), 0) }).PerformActionForItem(4);
+            HeaderMenu(table, "Down").PerformActionForItem(4);
             Assert.Equal(new[] { "(All)", "(Not Empty)", "1", "3", "07" }, vc.FilterTableView.Cells("ValueColumn"));
         }
 
@@ -145,18 +146,17 @@ namespace ZalvaVex.Tests
             File.Delete(Path.Combine(Path.GetDirectoryName(TempoSettings.SettingsPath), "tempocolumns.json"));
             var (vc, clip) = await OpenPlaylist();
             var table = vc.PlaylistTableView;
-            NSMenu HeaderMenu(string column) => table.HeaderView.MenuForEvent(new NSEvent { LocationInWindow = new CGPoint(Column(table, column), 0) });
 
-            var menu = HeaderMenu("Weather");
+            var menu = HeaderMenu(table, "Weather");
             Assert.True(menu.Items[7].Enabled);
             menu.PerformActionForItem(7);
             var typeSheet = (FieldTypeSheetController)vc.PresentedViewControllers.Single();
             typeSheet.Outlet<NSPopUpButton>("FieldTypeDropDown").SelectItem("String");
             typeSheet.View.Subviews.OfType<NSButton>().First(b => b.Title == "OK").PerformClick(null);
             Assert.Contains(TempoFunctions.LoadColumns(), c => c.FieldName == "Weather");
-            Assert.False(HeaderMenu("Weather").Items[7].Enabled);
+            Assert.False(HeaderMenu(table, "Weather").Items[7].Enabled);
 
-            HeaderMenu("Call").PerformActionForItem(8);
+            HeaderMenu(table, "Call").PerformActionForItem(8);
             var mergeSheet = (MergeFieldViewController)vc.PresentedViewControllers.Single();
             var fieldsTable = mergeSheet.Outlet<NSTableView>("FieldsTableView");
             fieldsTable.SelectRow(Array.IndexOf(fieldsTable.Cells("FieldName"), "Weather"), false);
