@@ -39,7 +39,9 @@ namespace ZalvaVex.Core
                 var tempoFiles = Directory.GetFiles(LibraryPath, "*.tempo", SearchOption.AllDirectories);
                 foreach (var file in tempoFiles)
                 {
-                    File.Copy(file, Path.Combine(backupPath, Path.GetFileName(file)), true);
+                    var backupFile = Path.Combine(backupPath, Path.GetRelativePath(LibraryPath, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(backupFile));
+                    File.Copy(file, backupFile, true);
                 }
             }
             catch (Exception)
@@ -165,7 +167,16 @@ namespace ZalvaVex.Core
                     {
                         using (System.IO.FileStream dest = System.IO.File.Create(Destination))
                         {
-                            await source.CopyToAsync(dest);
+                            try
+                            {
+                                await source.CopyToAsync(dest, cancellationToken);
+                            }
+                            catch (Exception)
+                            {
+                                dest.Close();
+                                System.IO.File.Delete(Destination);
+                                throw;
+                            }
                             if (CopyTempoData == true)
                             {
                                 //Get the path of the tempo file, if it exists we copy it too
@@ -639,6 +650,7 @@ namespace ZalvaVex.Core
                     hasTempoData = true;
                 }
                 List<Play> results = new List<Play>();
+                bool tempoDataFailed = false;
                 if (hasTempoData == true)
                 {
                     try
@@ -702,6 +714,7 @@ namespace ZalvaVex.Core
                     {
                         Logger.Error(ex);
                         hasTempoData = false;
+                        tempoDataFailed = true;
                     }
                 }
 
@@ -710,7 +723,7 @@ namespace ZalvaVex.Core
                     var newPlay = await Task.Run(() => LoadFileAsSinglePlay(fileName));
                     results.Add(newPlay);
 
-                    if (newPlay != null)
+                    if (newPlay != null && !tempoDataFailed)
                     {
                         SavePlaylist(results);
                     }
@@ -910,7 +923,7 @@ namespace ZalvaVex.Core
 
                                 if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "InPoint")
                                 {
-                                    mtTemp.InPoint = Convert.ToDouble(reader.ReadAsString());
+                                    mtTemp.InPoint = Convert.ToDouble(reader.ReadAsString(), CultureInfo.InvariantCulture);
                                 }
 
                                 if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "Camera")
@@ -920,7 +933,7 @@ namespace ZalvaVex.Core
 
                                 if (reader.TokenType == JsonToken.PropertyName && reader.Value.ToString() == "OutPoint")
                                 {
-                                    mtTemp.OutPoint = Convert.ToDouble(reader.ReadAsString());
+                                    mtTemp.OutPoint = Convert.ToDouble(reader.ReadAsString(), CultureInfo.InvariantCulture);
                                 }
 
                                 if (reader.TokenType == JsonToken.EndObject)
@@ -1090,7 +1103,7 @@ namespace ZalvaVex.Core
                 var downloadVideo = await blobClient.DownloadAsync();
                 using (var destStream = downloadVideo.Value.Content)
                 {
-                    using (FileStream file = File.OpenWrite(destination))
+                    using (FileStream file = File.Create(destination))
                     {
                         byte[] chunk = new byte[16384];
                         int numBytesRead;

@@ -159,6 +159,7 @@ namespace ZalvaVex.Core
             try
             {
                 if (Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalvaVex")) &&
+                    path != Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalvaVex") &&
                     !File.Exists(SettingsPath))
                 {
                     if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalvaVex", "temposettings.json")))
@@ -195,6 +196,7 @@ namespace ZalvaVex.Core
                         DefaultOverlayDuration = settings.DefaultOverlayDuration;
                         IsOverlayEnabled = settings.IsOverlayEnabled;
                         HasMigrated = settings.HasMigrated;
+                        DefaultControllerName = settings.DefaultControllerName;
                     }
                     else
                     {
@@ -229,7 +231,8 @@ namespace ZalvaVex.Core
                 MonitorIndex = MonitorIndex,
                 IsOverlayEnabled = IsOverlayEnabled,
                 DefaultOverlayDuration = DefaultOverlayDuration,
-                HasMigrated = HasMigrated
+                HasMigrated = HasMigrated,
+                DefaultControllerName = DefaultControllerName
             };
 
             var path = Path.GetDirectoryName(SettingsPath);

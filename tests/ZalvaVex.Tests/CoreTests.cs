@@ -103,7 +103,7 @@ namespace ZalvaVex.Tests
 
             TempoFunctions.BackupTempoFiles(library);
 
-            var backup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "TempoBackup", "one.tempo");
+            var backup = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "TempoBackup", "sub", "one.tempo");
             Assert.Equal("abc", File.ReadAllText(backup));
             Assert.Equal("900150983cd24fb0d6963f7d28e17f72", TempoFunctions.CalculateMd5(backup));
             Assert.Throws<FileNotFoundException>(() => TempoFunctions.CalculateMd5(backup + ".missing"));
@@ -187,6 +187,12 @@ namespace ZalvaVex.Tests
             Assert.Equal("2", plays[0].PlayData["Down"]);
             Assert.Contains("FileVersion", File.ReadAllText(Path.Combine(folder, "old.tempo")));
             Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(TempoSettings.SettingsPath), "TempoBackups", "old.tempo")));
+
+            var other = TestMedia.Clip(folder, "other.mp4");
+            var unreadable = legacy.Replace("old.mp4", "gone.mov");
+            File.WriteAllText(Path.Combine(folder, "other.tempo"), unreadable);
+            Assert.Equal(2.0, Assert.Single(Assert.Single(await TempoFunctions.GetPlaysFromFile(other)).Views).OutPoint, 1);
+            Assert.Equal(unreadable, File.ReadAllText(Path.Combine(folder, "other.tempo")));
         }
 
         [Fact]
@@ -257,14 +263,26 @@ namespace ZalvaVex.Tests
         [Fact]
         public void MediaInfoReadsAGeneratedClip()
         {
-            var clip = TestMedia.Clip(TestMedia.NewFolder(), "probe.mp4", 3);
+            var folder = TestMedia.NewFolder();
+            var clip = TestMedia.Clip(folder, "probe.mp4", 3);
+            using var culture = TestMedia.CommaDecimalCulture();
             var info = new ZalvaVex.Core.MediaInfo.StreamInfo(clip);
 
             Assert.Equal(160, info.VideoStream.Width);
             Assert.Equal(25, info.VideoStream.FrameRate_Num / info.VideoStream.FrameRate_Den);
+            Assert.Equal((25.0, 3.0), (info.VideoStream.FrameRate, info.VideoStream.Duration));
             Assert.Single(info.AudioStreams);
             Assert.Equal(75, MediaInfoTool.GetFrameCount(clip));
             Assert.Equal(3.0, MediaInfoTool.GetDuration(clip), 1);
+            Assert.Equal(1.0, MediaInfoTool.GetDuration(TestMedia.Clip(folder, "probe.ts", 1)), 1);
+            Assert.StartsWith("-ss 0.5 -to 1.54s ", new TempoMediaObject(clip) { InPoint = 0.5, OutPoint = 1.5, MediaProperties = info }.GetFFMpegInputString());
+
+            var many = Path.Combine(folder, "many.mkv");
+            TestMedia.Run("ffmpeg", "-v error -y -f lavfi -i testsrc=duration=0.2:size=64x48:rate=25 -f lavfi -i anullsrc=r=8000:cl=mono -t 0.2 -map 0:v "
+                + string.Concat(Enumerable.Repeat("-map 1:a ", 600)) + $"-c:v libx264 -c:a pcm_s16le \"{many}\"");
+            var streams = Task.Run(() => MediaInfoTool.GetMediaStreams(many));
+            Assert.True(streams.Wait(TimeSpan.FromSeconds(60)), "the probe of a file with 600 audio streams hangs");
+            Assert.Equal(601, streams.Result.Count);
         }
 
         [Fact]
@@ -279,13 +297,27 @@ namespace ZalvaVex.Tests
             TempoSettings.LibraryPath = "/videos/team";
             TempoSettings.DefaultSkipLength = 7.5;
             TempoSettings.HasMigrated = true;
+            TempoSettings.DefaultControllerName = "Xbox Wireless Controller";
             TempoSettings.SaveSettings();
             TempoSettings.LibraryPath = "changed";
+            TempoSettings.DefaultControllerName = "changed";
             TempoSettings.LoadSettings();
 
             Assert.Equal("/videos/team", TempoSettings.LibraryPath);
             Assert.Equal(7.5, TempoSettings.DefaultSkipLength);
             Assert.True(TempoSettings.HasMigrated);
+            Assert.Equal("Xbox Wireless Controller", TempoSettings.DefaultControllerName);
+
+            // The app's own settings folder is the old folder's path too: a first start keeps what it holds.
+            var testSettings = TempoSettings.SettingsPath;
+            TempoSettings.SettingsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZalvaVex", "temposettings.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(TempoSettings.SettingsPath));
+            File.Delete(TempoSettings.SettingsPath);
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(TempoSettings.SettingsPath), "tempocolumns.json"), "[]");
+            TempoSettings.LoadSettings();
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(TempoSettings.SettingsPath), "tempocolumns.json")));
+            Assert.True(File.Exists(TempoSettings.SettingsPath));
+            TempoSettings.SettingsPath = testSettings;
         }
     }
 }

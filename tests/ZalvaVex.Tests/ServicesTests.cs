@@ -47,6 +47,11 @@ namespace ZalvaVex.Tests
             TestServices.Container(unknown);
             await TempoFunctions.UploadFile(unknown.ToString(), clip, "drill.mp4");
             await Assert.ThrowsAnyAsync<Exception>(() => TempoFunctions.LoadCloudLibrary(unknown, Guid.Empty));
+
+            var serviceUrl = Environment.GetEnvironmentVariable("ZALVAVEX_MEDIA_SERVICE_URL");
+            Environment.SetEnvironmentVariable("ZALVAVEX_MEDIA_SERVICE_URL", "http://127.0.0.1:1");
+            Assert.Null(await ApiFunctions.GetLibraryRecord(TestServices.LibraryId));
+            Environment.SetEnvironmentVariable("ZALVAVEX_MEDIA_SERVICE_URL", serviceUrl);
         }
 
         [Fact]

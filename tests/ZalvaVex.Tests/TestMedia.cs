@@ -47,6 +47,19 @@ namespace ZalvaVex.Tests
             return output.Result;
         }
 
+        /// <summary>Makes the current culture one whose decimal mark is a comma, until disposed.</summary>
+        public static IDisposable CommaDecimalCulture()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            return new Restore(() => System.Globalization.CultureInfo.CurrentCulture = culture);
+        }
+
+        sealed class Restore(Action undo) : IDisposable
+        {
+            public void Dispose() => undo();
+        }
+
         public static double ProbeDuration(string path) =>
             double.Parse(Run("ffprobe", $"-v error -show_entries format=duration -of csv=p=0 \"{path}\""), System.Globalization.CultureInfo.InvariantCulture);
     }

@@ -192,9 +192,9 @@ namespace ZalvaVex.Core.Api
             {
                 throw;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ex.ToString();
+                return null;
             }
         }
         static JObject ParseIdToken(string idToken)

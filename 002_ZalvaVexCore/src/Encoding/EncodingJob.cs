@@ -452,7 +452,7 @@ namespace ZalvaVex.Core.Encoding
                     Directory.CreateDirectory( tempoPath );
                 }
 
-                var file = Path.GetTempFileName();
+                var file = Path.GetRandomFileName();
                 var newPath = Path.Combine( tempoPath, file );
                 var fileStream = File.OpenWrite( newPath );
                 using( var writer = new StreamWriter( fileStream ) )
@@ -522,16 +522,16 @@ namespace ZalvaVex.Core.Encoding
                             break;
                         }
 
-                        // Takes the text from seven characters after the start of frame= up to
-                        // fps= and trims it; for frame=  240 fps=59 that is 240. Lines whose
+                        // Takes the text right after frame= up to fps= and trims it; for
+                        // frame=  240 fps=59 that is 240, for frame=10240 fps=59 10240. Lines whose
                         // number fails to parse are skipped and keep the last value.
                         int index = line.IndexOf( "frame=" );
                         if( index >= 0 )
                         {
-                            var lIndex = line.Substring( index + 7 ).IndexOf( "fps=" );
+                            var lIndex = line.Substring( index + 6 ).IndexOf( "fps=" );
                             if( lIndex >= 0 )
                             {
-                                string frameTxt = line.Substring( index + 7, lIndex ).Trim();
+                                string frameTxt = line.Substring( index + 6, lIndex ).Trim();
 
                                 try
                                 {
@@ -635,7 +635,7 @@ namespace ZalvaVex.Core.Encoding
                                 {
                                     var split = line.Split( '>' );
                                     var ptsIndex = split[1].IndexOf( "pts_time" );
-                                    var pts = Convert.ToDouble( split[1].Substring( ptsIndex + 9, split[1].IndexOf( " dts:" ) - ( ptsIndex + 9 ) ) );
+                                    var pts = Convert.ToDouble( split[1].Substring( ptsIndex + 9, split[1].IndexOf( " dts:" ) - ( ptsIndex + 9 ) ), System.Globalization.CultureInfo.InvariantCulture );
 
                                     lines.Add( streamIndex, pts );
                                 }

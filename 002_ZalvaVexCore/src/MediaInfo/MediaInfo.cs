@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
@@ -38,7 +39,7 @@ namespace ZalvaVex.Core.MediaInfo
             {
                 var arguments = $@"--Output=""Video;%FrameCount%"" ""{EscapeArgument(fileName)}""";
 
-                var process = new Process
+                using var process = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -76,7 +77,7 @@ namespace ZalvaVex.Core.MediaInfo
                 var arguments = $@"--Inform=""file://{InformTemplateFile.Value}"" ""{EscapeArgument(fileName)}""";
 
 
-                var process = new Process
+                using var process = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -94,7 +95,7 @@ namespace ZalvaVex.Core.MediaInfo
                 var result = new List<object>();
                 object stream = null;
 
-                while (!process.StandardError.EndOfStream) process.StandardError.ReadLine();
+                process.BeginErrorReadLine();
 
                 while (!process.StandardOutput.EndOfStream)
                 {
@@ -135,7 +136,7 @@ namespace ZalvaVex.Core.MediaInfo
             {
                 string arguments = $@"--Output=""General;%Duration%"" ""{EscapeArgument(fileName)}""";
 
-                var process = new Process
+                using var process = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -153,7 +154,7 @@ namespace ZalvaVex.Core.MediaInfo
                 string output;
                 while (!string.IsNullOrEmpty(output = process.StandardOutput.ReadLine()))
                 {
-                    return Convert.ToDouble(output) / 1000;
+                    return Convert.ToDouble(output, CultureInfo.InvariantCulture) / 1000;
                     
                 }
               

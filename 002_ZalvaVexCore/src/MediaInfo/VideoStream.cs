@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 
 namespace ZalvaVex.Core.MediaInfo
@@ -37,7 +38,7 @@ namespace ZalvaVex.Core.MediaInfo
         public int FrameRate_Den { get; set; }
 
         public double LastFrameStartSeconds {
-            get { return Duration - (double)FrameRate_Den / FrameRate_Num; }
+            get { return FrameRate_Num == 0 ? Duration : Duration - (double)FrameRate_Den / FrameRate_Num; }
         }
 
         public void SetProperty(string propertyName, string value)
@@ -113,7 +114,7 @@ namespace ZalvaVex.Core.MediaInfo
                     try
                     {
                         if (values.Length == 3)
-                            Duration = Convert.ToDouble(values[0]) * 3600 + Convert.ToDouble(values[1]) * 60 + Convert.ToDouble(values[2]);
+                            Duration = Convert.ToDouble(values[0], CultureInfo.InvariantCulture) * 3600 + Convert.ToDouble(values[1], CultureInfo.InvariantCulture) * 60 + Convert.ToDouble(values[2], CultureInfo.InvariantCulture);
                         else
                             Duration = 0;
                     }
@@ -216,11 +217,11 @@ namespace ZalvaVex.Core.MediaInfo
 
                     try
                     {
-                        FrameRate = Convert.ToDouble(value);
+                        FrameRate = Convert.ToDouble(value, CultureInfo.InvariantCulture);
                         // FrameRate_Num and FrameRate_Den are sometimes not populated (ugh) --> so let's try some math here
                         if(FrameRate_Den == 0 || FrameRate_Num == 0)
                         {
-                            var tokenized = FrameRate.ToString().Split('.');
+                            var tokenized = FrameRate.ToString(CultureInfo.InvariantCulture).Split('.');
                             if(tokenized.Length > 1)
                             {
                                 int n2 = Convert.ToInt32(tokenized[1]);
@@ -231,10 +232,15 @@ namespace ZalvaVex.Core.MediaInfo
                                     FrameRate_Num = n1 * 1000;
                                     FrameRate_Den = 1000;
                                 }
-                                else
+                                else if(Math.Round((n1 + 1) * 1000 / 1001.0, 2) == Math.Round(FrameRate, 2))
                                 {
                                     FrameRate_Num = (n1 + 1) * 1000;
                                     FrameRate_Den = 1001;
+                                }
+                                else
+                                {
+                                    FrameRate_Num = (int)Math.Round(FrameRate * 1000);
+                                    FrameRate_Den = 1000;
                                 }
                             }
                             else

@@ -202,7 +202,7 @@ namespace ZalvaVex.Core.Models
             // (Den/Num) so that the frame at OutPoint is kept. For example, InPoint 10, OutPoint
             // 20 at 25/1 fps gives -ss 10 -to 20.04s -i "path".
             return
-                String.Format("-ss {0} -to {1}s -i \"{2}\"", this.InPoint,
+                String.Format(System.Globalization.CultureInfo.InvariantCulture, "-ss {0} -to {1}s -i \"{2}\"", this.InPoint,
                     this.OutPoint + System.Convert.ToDouble(this.MediaProperties.VideoStream.FrameRate_Den) / this.MediaProperties.VideoStream.FrameRate_Num, this.Source);
         }
 

@@ -25,6 +25,7 @@ namespace ZalvaVex.Core.Models
         private bool _isOverlayEnabled;
         private int _defaultOverlayDuration;
         private bool _hasMigrated;
+        private string _defaultControllerName;
 
 
         public string LibraryPath
@@ -116,6 +117,17 @@ namespace ZalvaVex.Core.Models
                     return;
                 _hasMigrated = value;
                 OnPropertyChanged(nameof(HasMigrated));
+            }
+        }
+        public string DefaultControllerName
+        {
+            get => _defaultControllerName;
+            set
+            {
+                if (String.Equals(_defaultControllerName, value, StringComparison.Ordinal))
+                    return;
+                _defaultControllerName = value;
+                OnPropertyChanged(nameof(DefaultControllerName));
             }
         }
 
