@@ -64,7 +64,7 @@ namespace ZalvaVex.Mac
 
         void FieldNameTextField_Changed(object sender, EventArgs e)
         {
-            if (initFieldName != FieldNameTextField.StringValue)
+            if (isNewField || initFieldName != FieldNameTextField.StringValue || FieldTypeDropDown.TitleOfSelectedItem != initFieldType.ToString())
             {
                 OkButton.Hidden = false;
                 CancelButton.Hidden = false;
@@ -219,7 +219,7 @@ namespace ZalvaVex.Mac
 
         partial void DropDownMenuAction(NSObject sender)
         {
-            if (isNewField || FieldTypeDropDown.TitleOfSelectedItem != initFieldType.ToString())
+            if (isNewField || FieldTypeDropDown.TitleOfSelectedItem != initFieldType.ToString() || initFieldName != FieldNameTextField.StringValue)
             {
                 OkButton.Hidden = false;
                 CancelButton.Hidden = false;
@@ -245,7 +245,7 @@ namespace ZalvaVex.Mac
             {
                 if (isNewField)
                 {
-                    if (fieldsDataSource.Fields.Count(x => x.FieldName == FieldNameTextField.StringValue) > 0)
+                    if (fieldsDataSource.Fields.Count(x => x != newField && x.FieldName == FieldNameTextField.StringValue) > 0)
                     {
                         ViewController.ShowAlertBox(NSAlertStyle.Warning, "This field already exists. Please rename this one or press cancel to remove it.", "Warning", AlertButtons.OK);
                         return;
@@ -264,7 +264,7 @@ namespace ZalvaVex.Mac
                 else
                 {
                     if (fieldsDataSource.Fields.Count(x => x.FieldName == FieldNameTextField.StringValue) > 0
-                        && initFieldType == (UnboundColumnType)Enum.Parse(typeof(UnboundColumnType), FieldTypeDropDown.TitleOfSelectedItem))
+                        && initFieldName != FieldNameTextField.StringValue)
                     {
                         ViewController.ShowAlertBox(NSAlertStyle.Warning, "This targeted field already exists. Please rename this one to continue", "Warning", AlertButtons.OK);
                         return;
@@ -278,6 +278,7 @@ namespace ZalvaVex.Mac
                             && ViewController.ShowAlertBox(NSAlertStyle.Informational, "You are changing the data type of this field. This can cause data change/loss from the conversion. Are you sure you wish to continue?", "Confirm Action", AlertButtons.YesNo) == AlertResult.No)
                         {
                             column.FieldType = initFieldType;
+                            column.FieldName = initFieldName;
                             FieldTypeDropDown.SelectItem(column.FieldType.ToString());
                             return;
                         }

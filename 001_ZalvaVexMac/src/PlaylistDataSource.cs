@@ -443,6 +443,10 @@ namespace ZalvaVex.Mac
 
 				if (TableView != null)
 				{
+					for (var i = 0; i < TableView.SortDescriptors.Length; i++)
+					{
+						Sort(TableView.SortDescriptors[i].Key, TableView.SortDescriptors[i].Ascending);
+					}
 					TableView.ReloadData();
 				}
 

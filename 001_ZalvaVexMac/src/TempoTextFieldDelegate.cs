@@ -91,12 +91,14 @@ namespace ZalvaVex.Mac
                 TempoFunctions.SavePlaylist(convertedPlays, false);
 
                 ((PlaylistDelegate)TableView.Delegate).TempoFileNeedsCleanup = false;
-
-                MainViewController.TableViewInEditingMode = false;
             }
             catch (Exception e)
             {
                 Logger.Error(TableView.SelectedRow + " SelectedRowIndex. Error: " + e);
+            }
+            finally
+            {
+                MainViewController.TableViewInEditingMode = false;
             }
         }
     }

@@ -4,6 +4,7 @@ using ZalvaVex.Core;
 using ZalvaVex.Core.Encoding;
 using ZalvaVex.Core.Models;
 using ZalvaVex.Mac;
+using ZalvaVex.Mac.Models;
 
 namespace ZalvaVex.Tests
 {
@@ -75,7 +76,13 @@ namespace ZalvaVex.Tests
             Button("Start").PerformClick(null);
             Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
 
-            MainWindow.RunUntil(() => JobButton(vc).Title == "Remove");
+            // Pressed once the job has finished, before the main loop shows Remove.
+            var job = vc.EncodingJobs.Single();
+            var encodingJob = typeof(EncodingJobViewModel).GetField("EncodingJob", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            Assert.True(SpinWait.SpinUntil(() => encodingJob.GetValue(job) == null, TimeSpan.FromSeconds(60)));
+            Assert.Equal("Cancel", JobButton(vc).Title);
+            JobButton(vc).PerformClick(null);
+            Assert.Empty(vc.EncodingJobs);
             var part = Path.Combine(output, "Parts", "Parts.001.mp4");
             Assert.Equal("video", TestMedia.Run("ffprobe", $"-v error -show_entries stream=codec_type -of csv=p=0 \"{part}\"").Trim());
             Assert.False(File.Exists(Path.Combine(output, "Parts.mp4")));

@@ -43,6 +43,28 @@ namespace ZalvaVex.Tests
             Assert.Contains("Notes", columns);
             Assert.DoesNotContain("Comments", columns);
             Assert.DoesNotContain("Hash", TempoFunctions.LoadColumns().Select(c => c.FieldName));
+
+            Button("Add").PerformClick(null);
+            Button("OK").PerformClick(null);
+            Assert.Equal("New Field", TempoFunctions.LoadColumns().Last().FieldName);
+
+            Console.SetOut(printed);
+            Console.SetIn(new StringReader("\nNo\n"));
+            var type = fields.Outlet<NSPopUpButton>("FieldTypeDropDown");
+            table.ClickRow(Array.IndexOf(table.Cells("FieldName"), "Notes"));
+            name.Edit("Down");
+            type.SelectItem("Integer");
+            Button("OK").PerformClick(null);
+            Assert.Contains("This targeted field already exists", printed.ToString());
+            name.Edit("Remarks");
+            Button("OK").PerformClick(null);
+            Assert.Contains("You are changing the data type", printed.ToString());
+            Button("Cancel").PerformClick(null);
+            name.Edit("Remarks");
+            Button("OK").PerformClick(null);
+            Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+            Assert.Single(TempoFunctions.LoadColumns(), c => c.FieldName == "Down");
+            Assert.Contains(TempoFunctions.LoadColumns(), c => c.FieldName == "Remarks" && c.FieldType == Core.Enumerators.UnboundColumnType.String);
         }
 
         [Fact]

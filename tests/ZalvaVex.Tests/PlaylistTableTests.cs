@@ -109,6 +109,12 @@ namespace ZalvaVex.Tests
             Assert.Equal(new[] { "game.001", "game.003", "game.002" }, table.Cells("Name"));
             HeaderMenu(table, "Down").PerformActionForItem(2);
             Assert.Equal(new[] { "game.001", "game.002", "game.003" }, table.Cells("Name"));
+
+            table.ClickHeader(down);
+            HeaderMenu(table, "Call").PerformActionForItem(4);
+            ((NSButton)vc.FilterTableView.GetView(0, 3, true)).PerformClick(null);
+            vc.FilterView.Subviews.OfType<NSButton>().Single().PerformClick(null);
+            Assert.Equal(new[] { "game.003", "game.002" }, table.Cells("Name"));
         }
 
         [Fact]

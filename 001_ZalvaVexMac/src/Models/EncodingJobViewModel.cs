@@ -148,8 +148,9 @@ namespace ZalvaVex.Mac.Models {
 		{
             if(ButtonText != "Remove")
             {
-                // The job reports until it has cleaned up; EncodingJob_EncodingFinished lets it go.
-                EncodingJob.Cancel();
+                // The job reports until it has cleaned up; EncodingJob_EncodingFinished lets it go,
+                // so a job that has just finished has none left to cancel.
+                EncodingJob?.Cancel();
             }
             RemoveJob?.Invoke(this, new EventArgs());
 		}
