@@ -244,7 +244,7 @@ namespace ZalvaVex.Core
                     p.PlayNumber = i + 1;
                     p.PlayName = System.IO.Path.GetFileNameWithoutExtension(p.Views[0].Source) + "." + p.PlayNumber.ToString("000");
                 }
-                return results; ;
+                return results;
             }
             catch (Exception)
             {
@@ -538,15 +538,15 @@ namespace ZalvaVex.Core
                 throw;
             }
         }
-        public static bool MoveDirectory(string sourceFile, string destinationFile)
+        public static bool MoveDirectory(string sourceFolder, string destinationFolder)
         {
             try
             {
-                if (Directory.Exists(destinationFile))
+                if (Directory.Exists(destinationFolder))
                 {
                     throw new Exception("FolderExistsException: This folder already exists.");
                 }
-                Directory.Move(sourceFile, destinationFile);
+                Directory.Move(sourceFolder, destinationFolder);
                 return true;
             }
             catch (Exception)
@@ -1036,13 +1036,13 @@ namespace ZalvaVex.Core
                 for (int j = 0; j < Plays.Count; j++)
                 {
                     Play p = Plays[j];
-                    foreach (var blah in p.PlayData)
+                    foreach (var field in p.PlayData)
                     {
-                        if (!currentColumns.Select(x => x.FieldName).Contains(blah.Key) && blah.Value != null)
+                        if (!currentColumns.Select(x => x.FieldName).Contains(field.Key) && field.Value != null)
                         {
-                            if (!updatedColumns.Contains(blah.Key))
+                            if (!updatedColumns.Contains(field.Key))
                             {
-                                updatedColumns.Add(blah.Key);
+                                updatedColumns.Add(field.Key);
                             }
                         }
                     }
@@ -1101,22 +1101,21 @@ namespace ZalvaVex.Core
                 }
 
                 var downloadVideo = await blobClient.DownloadAsync();
-                using (var destStream = downloadVideo.Value.Content)
+                using (var downloadStream = downloadVideo.Value.Content)
                 {
                     using (FileStream file = File.Create(destination))
                     {
                         byte[] chunk = new byte[16384];
                         int numBytesRead;
                         ProgressReportEventArgs progressreport = new ProgressReportEventArgs() { MaxValue = downloadVideo.Value.ContentLength, Status = "Downloading file from the cloud" };
-                        while (destStream.Position < downloadVideo.Value.ContentLength)
+                        while (downloadStream.Position < downloadVideo.Value.ContentLength)
                         {
                             if (cancellationToken.IsCancellationRequested)
                                 break;
 
-                            numBytesRead = await destStream.ReadAsync(chunk, 0, chunk.Length);
+                            numBytesRead = await downloadStream.ReadAsync(chunk, 0, chunk.Length);
                             await file.WriteAsync(chunk, 0, numBytesRead);
-                            int percentage = (int)((100 * destStream.Position / downloadVideo.Value.ContentLength));
-                            progressreport.CurrentValue = destStream.Position;
+                            progressreport.CurrentValue = downloadStream.Position;
                             if (progress != null)
                             {
                                 progress.Report(progressreport);
@@ -1320,24 +1319,24 @@ namespace ZalvaVex.Core
                 }
 
 
-                foreach (string file in directories)
+                foreach (string folder in directories)
                 {
                     ObjectType FileType;
                     string zipName = null;
 
 
                     //Check if it is a zip file
-                    if (File.Exists(Path.Combine(file, "~" + Path.GetFileName(file) + ".tempo".ToLower())))
+                    if (File.Exists(Path.Combine(folder, "~" + Path.GetFileName(folder) + ".tempo".ToLower())))
                     {
                         FileType = ObjectType.File;
-                        zipName = Path.GetFileName(file);
+                        zipName = Path.GetFileName(folder);
                     }
                     else
                     {
                         FileType = ObjectType.Folder;
                     }
 
-                    DisplayItem di = new DisplayItem(Guid.NewGuid(), parentId, file, FileType);
+                    DisplayItem di = new DisplayItem(Guid.NewGuid(), parentId, folder, FileType);
 
                     if (zipName != null)
                     {
@@ -1347,7 +1346,7 @@ namespace ZalvaVex.Core
 
                     resultsList.Add(di);
 
-                    resultsList.AddRange(GetChildrenFromFileSystem(file, di.Id));
+                    resultsList.AddRange(GetChildrenFromFileSystem(folder, di.Id));
 
                 }
                 return resultsList;

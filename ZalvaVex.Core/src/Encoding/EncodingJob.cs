@@ -528,10 +528,10 @@ namespace ZalvaVex.Core.Encoding
                         int index = line.IndexOf( "frame=" );
                         if( index >= 0 )
                         {
-                            var lIndex = line.Substring( index + 6 ).IndexOf( "fps=" );
-                            if( lIndex >= 0 )
+                            var fpsIndex = line.Substring( index + 6 ).IndexOf( "fps=" );
+                            if( fpsIndex >= 0 )
                             {
-                                string frameTxt = line.Substring( index + 6, lIndex ).Trim();
+                                string frameTxt = line.Substring( index + 6, fpsIndex ).Trim();
 
                                 try
                                 {

@@ -224,17 +224,17 @@ namespace ZalvaVex.Core.MediaInfo
                             var tokenized = FrameRate.ToString(CultureInfo.InvariantCulture).Split('.');
                             if(tokenized.Length > 1)
                             {
-                                int n2 = Convert.ToInt32(tokenized[1]);
-                                int n1 = Convert.ToInt32(tokenized[0]);
+                                int fraction = Convert.ToInt32(tokenized[1]);
+                                int whole = Convert.ToInt32(tokenized[0]);
                                 // handle remainders
-                                if(n2 == 0)
+                                if(fraction == 0)
                                 {
-                                    FrameRate_Num = n1 * 1000;
+                                    FrameRate_Num = whole * 1000;
                                     FrameRate_Den = 1000;
                                 }
-                                else if(Math.Round((n1 + 1) * 1000 / 1001.0, 2) == Math.Round(FrameRate, 2))
+                                else if(Math.Round((whole + 1) * 1000 / 1001.0, 2) == Math.Round(FrameRate, 2))
                                 {
-                                    FrameRate_Num = (n1 + 1) * 1000;
+                                    FrameRate_Num = (whole + 1) * 1000;
                                     FrameRate_Den = 1001;
                                 }
                                 else
@@ -246,10 +246,10 @@ namespace ZalvaVex.Core.MediaInfo
                             else
                             {
                                 // this means no remainders
-                                int n1;
-                                if(tokenized.Length == 1 && Int32.TryParse(tokenized[0], out n1))
+                                int whole;
+                                if(tokenized.Length == 1 && Int32.TryParse(tokenized[0], out whole))
                                 {
-                                    FrameRate_Num = n1 * 1000;
+                                    FrameRate_Num = whole * 1000;
                                     FrameRate_Den = 1000;
                                 }
                             }
