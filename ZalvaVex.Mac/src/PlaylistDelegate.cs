@@ -219,7 +219,6 @@ namespace ZalvaVex.Mac
             {
                 return tableView.SelectedRow != MainViewController.RowBeingEdited;
             }
-            var editior = tableView.CurrentEditor;
             return true;
 
         }

@@ -68,7 +68,7 @@ namespace ZalvaVex.Mac
 
             if (tableColumn.Identifier == "FileName")
             {
-                view.TextField.StringValue = (string)dataItem.Name;
+                view.TextField.StringValue = dataItem.Name;
             }
             return view;
         }

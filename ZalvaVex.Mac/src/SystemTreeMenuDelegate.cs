@@ -34,8 +34,6 @@ namespace ZalvaVex.Mac
                     menu.AddItem(MenuItems[x]);
                 }
 
-                length = MenuItems.Length;
-
                 var item = (DisplayItemMac)OutlineView.ItemAtRow(Convert.ToInt32(OutlineView.ClickedRow));
                 var objectType = item.DocumentType;
                 switch (objectType)

@@ -73,7 +73,6 @@ namespace AppKit
         public INSTableViewDelegate Delegate { get; set; }
         public NSTableHeaderView HeaderView { get => headerView; set { headerView = value; if (value != null) value.TableView = this; } }
         public bool AllowsMultipleSelection { get; set; } = true;
-        public NSText CurrentEditor => null;
         public nint ClickedRow { get; set; } = -1;
 
         public NSTableColumn[] TableColumns() => columns.ToArray();
