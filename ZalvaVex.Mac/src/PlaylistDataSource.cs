@@ -18,7 +18,7 @@ namespace ZalvaVex.Mac
 		#region Variables
 
 		public List<PlayMac> Plays = new List<PlayMac>();
-		public List<PlayMac> _plays = new List<PlayMac>();
+		public List<PlayMac> AllPlays = new List<PlayMac>();
 		public Dictionary<string, List<FilterColumnData>> FilterCriteria = new Dictionary<string, List<FilterColumnData>>();
 
 		private NSTableView TableView;
@@ -408,7 +408,7 @@ namespace ZalvaVex.Mac
 			{
 				var selectedRow = Convert.ToInt32(TableView.SelectedRow);
 				var currentSelectedPlay = selectedRow >= 0 && selectedRow < Plays.Count ? Plays[selectedRow] : null;
-				Plays = _plays;
+				Plays = AllPlays;
 				if (FilterCriteria.Any())
 				{
 					foreach (var criteria in FilterCriteria)
@@ -503,7 +503,7 @@ namespace ZalvaVex.Mac
 				}
 
 				FilterCriteria.Clear();
-				this._plays = plays;
+				this.AllPlays = plays;
 				this.Plays = plays;
 
 				// Let the UI know data has changed
@@ -540,7 +540,7 @@ namespace ZalvaVex.Mac
 				var useAllPlays = !(FilterCriteria.Count > 0 && (FilterCriteria.Count != 1 || !FilterCriteria.ContainsKey(columnName)));
 				if (useAllPlays)
 				{
-					values = this._plays.Where(play => play.PlayData.ContainsKey(columnName) && play.PlayData[columnName] != null)
+					values = this.AllPlays.Where(play => play.PlayData.ContainsKey(columnName) && play.PlayData[columnName] != null)
 										.Select(x => x.PlayData[columnName].ToString())
 										.Distinct()
 										.ToList();
@@ -600,18 +600,18 @@ namespace ZalvaVex.Mac
 								filterDialogData = sorted;
 								break;
 							case (UnboundColumnType.Integer):
-								var sortedTimeValues = new List<int>();
+								var sortedIntegerValues = new List<int>();
 								foreach (var item in filterDialogData)
 								{
-									sortedTimeValues.Add(Convert.ToInt32(item.Value));
+									sortedIntegerValues.Add(Convert.ToInt32(item.Value));
 								}
-								sortedTimeValues.Sort();
-								var sortedTime = new List<FilterColumnData>();
-								foreach (var item in sortedTimeValues)
+								sortedIntegerValues.Sort();
+								var sortedIntegers = new List<FilterColumnData>();
+								foreach (var item in sortedIntegerValues)
 								{
-									sortedTime.Add(filterDialogData.FirstOrDefault(x => Convert.ToInt32(x.Value) == item && !sortedTime.Contains(x)));
+									sortedIntegers.Add(filterDialogData.FirstOrDefault(x => Convert.ToInt32(x.Value) == item && !sortedIntegers.Contains(x)));
 								}
-								filterDialogData = sortedTime;
+								filterDialogData = sortedIntegers;
 								break;
 							default:
 								filterDialogData = filterDialogData.OrderBy(x => x.Value).ToList();
@@ -627,7 +627,7 @@ namespace ZalvaVex.Mac
 				// OR Just Among filtered records if it was
 				if (useAllPlays)
 				{
-					if (this._plays.Any(play => !play.PlayData.ContainsKey(columnName) || (play.PlayData.ContainsKey(columnName) && (play.PlayData[columnName] == null || String.IsNullOrEmpty(play.PlayData[columnName].ToString())))))
+					if (this.AllPlays.Any(play => !play.PlayData.ContainsKey(columnName) || (play.PlayData.ContainsKey(columnName) && (play.PlayData[columnName] == null || String.IsNullOrEmpty(play.PlayData[columnName].ToString())))))
 					{
 						var empCheck = false;
 						if (FilterCriteria.Any(x => x.Key == columnName && x.Value.Any(y => y.Value == "(Empty)")))
@@ -636,7 +636,7 @@ namespace ZalvaVex.Mac
 						}
 						filterDialogData.Insert(1, new FilterColumnData() { IsChecked = empCheck, Value = "(Empty)" });
 					}
-					if (this._plays.Any(play => play.PlayData.ContainsKey(columnName) && play.PlayData[columnName] != null && !String.IsNullOrEmpty(play.PlayData[columnName].ToString())))
+					if (this.AllPlays.Any(play => play.PlayData.ContainsKey(columnName) && play.PlayData[columnName] != null && !String.IsNullOrEmpty(play.PlayData[columnName].ToString())))
 					{
 						var index = 2;
 						if (filterDialogData[1].Value != "(Empty)")

@@ -235,7 +235,7 @@ namespace ZalvaVex.Mac
             if (TempoFileNeedsCleanup)
             {
                 var playList = new System.Collections.Generic.List<Play>();
-                foreach (var pm in DataSource._plays)
+                foreach (var pm in DataSource.AllPlays)
                 {
                     playList.Add(pm.ConvertToWinPlay());
                 }

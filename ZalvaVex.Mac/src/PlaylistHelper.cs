@@ -35,7 +35,7 @@ namespace ZalvaVex.Mac
             {
                 var menu = base.MenuForEvent(theEvent);
 
-                if (((PlaylistDataSource)TableView.DataSource)._plays.Count < 1 || !(menu.Delegate as PlaylistMenuDelegate).CanOpenMenu)
+                if (((PlaylistDataSource)TableView.DataSource).AllPlays.Count < 1 || !(menu.Delegate as PlaylistMenuDelegate).CanOpenMenu)
                 {
                     return null;
                 }

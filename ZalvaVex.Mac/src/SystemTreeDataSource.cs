@@ -36,7 +36,7 @@ namespace ZalvaVex.Mac
         {
             try
             {
-                var temp = new List<DisplayItemMac>();
+                var sortedTree = new List<DisplayItemMac>();
 
                 if (SystemTree.Any(x => x.DocumentType == ObjectType.Folder))
                 {
@@ -50,7 +50,7 @@ namespace ZalvaVex.Mac
                                 dataRow.Children = SortChildrenData(dataRow);
                             }
                         }
-                        temp.AddRange(dataView);
+                        sortedTree.AddRange(dataView);
                     }
                 }
 
@@ -66,7 +66,7 @@ namespace ZalvaVex.Mac
                                 dataRow.Children = SortChildrenData(dataRow);
                             }
                         }
-                        temp.AddRange(dataView);
+                        sortedTree.AddRange(dataView);
                     }
                 }
 
@@ -80,9 +80,9 @@ namespace ZalvaVex.Mac
                             dataRow.Children = SortChildrenData(dataRow);
                         }
                     }
-                    temp.AddRange(dataView);
+                    sortedTree.AddRange(dataView);
                 }
-                SystemTree = temp;
+                SystemTree = sortedTree;
             }
             catch (Exception)
             {

@@ -83,7 +83,7 @@ namespace ZalvaVex.Mac
 
                 var convertedPlays = new System.Collections.Generic.List<Core.Models.Play>();
 
-                foreach (PlayMac play in DataSource._plays)
+                foreach (PlayMac play in DataSource.AllPlays)
                 {
                     convertedPlays.Add(play.ConvertToWinPlay());
                 }

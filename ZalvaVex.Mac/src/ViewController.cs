@@ -468,7 +468,7 @@ namespace ZalvaVex.Mac
                     columns = TempoFunctions.LoadDefaultColumns();
                     TempoFunctions.SaveFields(columns);
                 }
-                var playFields = playlistDataSource._plays.SelectMany(p => p.PlayData.Keys).Distinct();
+                var playFields = playlistDataSource.AllPlays.SelectMany(p => p.PlayData.Keys).Distinct();
                 columns.AddRange(TempoFunctions.GetUndefinedColumns(playFields, columns.Select(c => c.FieldName)));
             }
             playlistColumns = columns;
@@ -490,7 +490,7 @@ namespace ZalvaVex.Mac
 
         void SavePlaylist()
         {
-            TempoFunctions.SavePlaylist(playlistDataSource._plays.Select(p => p.ConvertToWinPlay()).ToList());
+            TempoFunctions.SavePlaylist(playlistDataSource.AllPlays.Select(p => p.ConvertToWinPlay()).ToList());
         }
 
         /// <summary>Seeks the player to a view and selects its play.</summary>
@@ -556,7 +556,7 @@ namespace ZalvaVex.Mac
             {
                 return;
             }
-            var plays = playlistDataSource._plays.Select(p => p.ConvertToWinPlay()).ToList();
+            var plays = playlistDataSource.AllPlays.Select(p => p.ConvertToWinPlay()).ToList();
             plays.Add(TempoFunctions.CreateNewEvent(SourceTime(view), view.Source));
             SaveAndReloadEvents(plays);
         }
@@ -571,7 +571,7 @@ namespace ZalvaVex.Mac
                 return;
             }
             playlistDataSource.Plays[(int)PlaylistTableView.SelectedRow].Views[0].OutPoint = SourceTime(view);
-            SaveAndReloadEvents(playlistDataSource._plays.Select(p => p.ConvertToWinPlay()).ToList());
+            SaveAndReloadEvents(playlistDataSource.AllPlays.Select(p => p.ConvertToWinPlay()).ToList());
         }
 
         double SourceTime(TempoMediaObject view) => view.InPoint + VideoPlayer.Player.CurrentTime.Seconds - TimeRangePlayDictionary[view.MediaId].Start.Seconds;
@@ -662,7 +662,7 @@ namespace ZalvaVex.Mac
             sheet.SourceColumnName = column.Identifier;
             sheet.SheetAccepted += (s, e) =>
             {
-                TempoFunctions.MergeColumns(playlistDataSource._plays.Select(p => p.ConvertToWinPlay()), sheet.SourceColumnName, sheet.TargetColumnName, sheet.OverwriteData);
+                TempoFunctions.MergeColumns(playlistDataSource.AllPlays.Select(p => p.ConvertToWinPlay()), sheet.SourceColumnName, sheet.TargetColumnName, sheet.OverwriteData);
                 SavePlaylist();
                 TempoFunctions.SaveFields(playlistColumns.Where(c => !c.MarkUndefined).ToList());
                 LoadColumns();

@@ -55,9 +55,9 @@ namespace ZalvaVex.Mac.Models
                     StopTimer();
                     return;
                 }
-                GCExtendedGamepadSnapshot Profile = profile.SaveSnapshot();
+                GCExtendedGamepadSnapshot snapshot = profile.SaveSnapshot();
                 if (PressedButtons.Contains(RemoteCommands.MoveForwardTwelve) || PressedButtons.Contains(RemoteCommands.MoveForwardOne)) {
-                    if (Profile.RightTrigger.Value < 0.5)
+                    if (snapshot.RightTrigger.Value < 0.5)
                     {
                         CommandChanged?.Invoke(this, new CommandChangedEventArgs(RemoteCommands.NoContext));
                         if (PressedButtons.Contains(RemoteCommands.MoveForwardTwelve)) { PressedButtons.Remove(RemoteCommands.MoveForwardTwelve); }
@@ -66,14 +66,14 @@ namespace ZalvaVex.Mac.Models
                 }
                 if (PressedButtons.Contains(RemoteCommands.MoveBackwardsTwelve) || PressedButtons.Contains(RemoteCommands.MoveBackwardsOne))
                 {
-                    if (Profile.LeftTrigger.Value < 0.5)
+                    if (snapshot.LeftTrigger.Value < 0.5)
                     {
                         CommandChanged?.Invoke(this, new CommandChangedEventArgs(RemoteCommands.NoContext));
                         if (PressedButtons.Contains(RemoteCommands.MoveBackwardsTwelve)) { PressedButtons.Remove(RemoteCommands.MoveBackwardsTwelve); }
                         if (PressedButtons.Contains(RemoteCommands.MoveBackwardsOne)) { PressedButtons.Remove(RemoteCommands.MoveBackwardsOne); }
                     }
                 }
-                if (Profile.DPad.Down.IsPressed)
+                if (snapshot.DPad.Down.IsPressed)
 				{
 					if (!PressedButtons.Contains(RemoteCommands.MoveBackwards)) {
 						CommandChanged?.Invoke (this, new CommandChangedEventArgs (RemoteCommands.MoveBackwards));
@@ -83,7 +83,7 @@ namespace ZalvaVex.Mac.Models
 				else {
 					if (PressedButtons.Contains(RemoteCommands.MoveBackwards)) { PressedButtons.Remove(RemoteCommands.MoveBackwards); }
 				}
-				if (Profile.DPad.Up.IsPressed)
+				if (snapshot.DPad.Up.IsPressed)
 				{
 					if (!PressedButtons.Contains(RemoteCommands.MoveForwards)) {
 						CommandChanged?.Invoke (this, new CommandChangedEventArgs (RemoteCommands.MoveForwards));
@@ -93,7 +93,7 @@ namespace ZalvaVex.Mac.Models
 				else {
 					if (PressedButtons.Contains(RemoteCommands.MoveForwards)) { PressedButtons.Remove(RemoteCommands.MoveForwards); }
                 }
-                if(Profile.DPad.Right.IsPressed && Profile.ButtonX.IsPressed)
+                if(snapshot.DPad.Right.IsPressed && snapshot.ButtonX.IsPressed)
                 {
                     if (!PressedButtons.Contains(RemoteCommands.NextGotoPoint))
                     {
@@ -105,7 +105,7 @@ namespace ZalvaVex.Mac.Models
                 {
                     if (PressedButtons.Contains(RemoteCommands.NextGotoPoint)) { PressedButtons.Remove(RemoteCommands.NextGotoPoint); }
                 }
-                if(Profile.DPad.Right.IsPressed && !Profile.ButtonX.IsPressed)
+                if(snapshot.DPad.Right.IsPressed && !snapshot.ButtonX.IsPressed)
                 {
                     if (!PressedButtons.Contains(RemoteCommands.NextKeyframe))
                     {
@@ -117,7 +117,7 @@ namespace ZalvaVex.Mac.Models
                 {
                     if (PressedButtons.Contains(RemoteCommands.NextKeyframe)) { PressedButtons.Remove(RemoteCommands.NextKeyframe); }
                 }
-                if (Profile.DPad.Left.IsPressed && Profile.ButtonX.IsPressed)
+                if (snapshot.DPad.Left.IsPressed && snapshot.ButtonX.IsPressed)
                 {
                     if (!PressedButtons.Contains(RemoteCommands.PreviousGotoPoint))
                     {
@@ -129,7 +129,7 @@ namespace ZalvaVex.Mac.Models
                 {
                     if (PressedButtons.Contains(RemoteCommands.PreviousGotoPoint)) { PressedButtons.Remove(RemoteCommands.PreviousGotoPoint); }
                 }
-                if(Profile.DPad.Left.IsPressed && !Profile.ButtonX.IsPressed)
+                if(snapshot.DPad.Left.IsPressed && !snapshot.ButtonX.IsPressed)
                 {
                     if (!PressedButtons.Contains(RemoteCommands.PreviousKeyframe))
                     {
@@ -141,7 +141,7 @@ namespace ZalvaVex.Mac.Models
                 {
                     if (PressedButtons.Contains(RemoteCommands.PreviousKeyframe)) { PressedButtons.Remove(RemoteCommands.PreviousKeyframe); }
                 }
-                if (Profile.ButtonX.IsPressed && Profile.RightTrigger.Value > 0.5)
+                if (snapshot.ButtonX.IsPressed && snapshot.RightTrigger.Value > 0.5)
                 {
                     if (!PressedButtons.Contains(RemoteCommands.MoveForwardOne))
                     {
@@ -153,7 +153,7 @@ namespace ZalvaVex.Mac.Models
                 {
                     if (PressedButtons.Contains(RemoteCommands.MoveForwardOne)) { PressedButtons.Remove(RemoteCommands.MoveForwardOne); }
                 }
-                if (Profile.RightTrigger.Value > 0.5 && !Profile.ButtonX.IsPressed)
+                if (snapshot.RightTrigger.Value > 0.5 && !snapshot.ButtonX.IsPressed)
 				{
 					if (!PressedButtons.Contains(RemoteCommands.MoveForwardTwelve)) {
 						CommandChanged?.Invoke (this, new CommandChangedEventArgs (RemoteCommands.MoveForwardTwelve));
@@ -167,7 +167,7 @@ namespace ZalvaVex.Mac.Models
                         PressedButtons.Remove(RemoteCommands.MoveForwardTwelve);
                     }
                 }
-                if (Profile.ButtonX.IsPressed && Profile.LeftTrigger.Value > 0.5)
+                if (snapshot.ButtonX.IsPressed && snapshot.LeftTrigger.Value > 0.5)
                 {
                     if (!PressedButtons.Contains(RemoteCommands.MoveBackwardsOne))
                     {
@@ -179,7 +179,7 @@ namespace ZalvaVex.Mac.Models
                 {
                     if (PressedButtons.Contains(RemoteCommands.MoveBackwardsOne)) { PressedButtons.Remove(RemoteCommands.MoveBackwardsOne); }
                 }
-                if (Profile.LeftTrigger.Value > 0.5 && !Profile.ButtonX.IsPressed)
+                if (snapshot.LeftTrigger.Value > 0.5 && !snapshot.ButtonX.IsPressed)
 				{
 					if (!PressedButtons.Contains(RemoteCommands.MoveBackwardsTwelve)) {
 						CommandChanged?.Invoke (this, new CommandChangedEventArgs (RemoteCommands.MoveBackwardsTwelve));
@@ -193,7 +193,7 @@ namespace ZalvaVex.Mac.Models
                         PressedButtons.Remove(RemoteCommands.MoveBackwardsTwelve);
                     }
                 }
-                if (Profile.ButtonA.IsPressed)
+                if (snapshot.ButtonA.IsPressed)
 				{
 					if (!PressedButtons.Contains(RemoteCommands.PlayPause)) {
 						CommandChanged?.Invoke (this, new CommandChangedEventArgs (RemoteCommands.PlayPause));
@@ -203,7 +203,7 @@ namespace ZalvaVex.Mac.Models
 				else {
 					if (PressedButtons.Contains(RemoteCommands.PlayPause)) { PressedButtons.Remove(RemoteCommands.PlayPause); }
                 }
-                if (Profile.ButtonY.IsPressed && Profile.LeftShoulder.IsPressed)
+                if (snapshot.ButtonY.IsPressed && snapshot.LeftShoulder.IsPressed)
                 {
                     if (!PressedButtons.Contains(RemoteCommands.DecreaseAngle30))
                     {
@@ -218,7 +218,7 @@ namespace ZalvaVex.Mac.Models
                         PressedButtons.Remove(RemoteCommands.DecreaseAngle30);
                     }
                 }
-                if (Profile.ButtonY.IsPressed && Profile.RightShoulder.IsPressed)
+                if (snapshot.ButtonY.IsPressed && snapshot.RightShoulder.IsPressed)
                 {
                     if (!PressedButtons.Contains(RemoteCommands.IncreaseAngle30))
                     {
@@ -233,7 +233,7 @@ namespace ZalvaVex.Mac.Models
                         PressedButtons.Remove(RemoteCommands.IncreaseAngle30);
                     }
                 }
-                if (Profile.ButtonY.IsPressed && !Profile.RightShoulder.IsPressed && !Profile.LeftShoulder.IsPressed)
+                if (snapshot.ButtonY.IsPressed && !snapshot.RightShoulder.IsPressed && !snapshot.LeftShoulder.IsPressed)
                 {
                     if (!PressedButtons.Contains(RemoteCommands.ToggleAngle))
                     {
@@ -248,7 +248,7 @@ namespace ZalvaVex.Mac.Models
                         PressedButtons.Remove(RemoteCommands.ToggleAngle);
                     }
                 }
-                if (Profile.ButtonB.IsPressed) {
+                if (snapshot.ButtonB.IsPressed) {
 					if (!PressedButtons.Contains(RemoteCommands.GotoMarker)) {
 						CommandChanged?.Invoke (this, new CommandChangedEventArgs (RemoteCommands.GotoMarker));
 						PressedButtons.Add(RemoteCommands.GotoMarker);
@@ -257,7 +257,7 @@ namespace ZalvaVex.Mac.Models
 				else {
 					if (PressedButtons.Contains(RemoteCommands.GotoMarker)) { PressedButtons.Remove(RemoteCommands.GotoMarker); }
                 }
-				if (Profile.LeftShoulder.IsPressed && !Profile.ButtonY.IsPressed)
+				if (snapshot.LeftShoulder.IsPressed && !snapshot.ButtonY.IsPressed)
 				{
 					if (!PressedButtons.Contains(RemoteCommands.PreviousMarker)) {
 						CommandChanged?.Invoke (this, new CommandChangedEventArgs (RemoteCommands.PreviousMarker));
@@ -267,7 +267,7 @@ namespace ZalvaVex.Mac.Models
 				else {
 					if (PressedButtons.Contains(RemoteCommands.PreviousMarker)) { PressedButtons.Remove(RemoteCommands.PreviousMarker); }
                 }
-				if (Profile.RightShoulder.IsPressed && !Profile.ButtonY.IsPressed)
+				if (snapshot.RightShoulder.IsPressed && !snapshot.ButtonY.IsPressed)
 				{
 					if (!PressedButtons.Contains(RemoteCommands.NextMarker)) {
 						CommandChanged?.Invoke (this, new CommandChangedEventArgs (RemoteCommands.NextMarker));
@@ -277,7 +277,7 @@ namespace ZalvaVex.Mac.Models
 				else {
 					if (PressedButtons.Contains(RemoteCommands.NextMarker)) { PressedButtons.Remove(RemoteCommands.NextMarker); }
                 }
-                if (Profile.RightThumbstickButton.IsPressed && Profile.LeftThumbstickButton.IsPressed)
+                if (snapshot.RightThumbstickButton.IsPressed && snapshot.LeftThumbstickButton.IsPressed)
                 {
                     if (!PressedButtons.Contains(RemoteCommands.JoystickCalibration))
                     {
