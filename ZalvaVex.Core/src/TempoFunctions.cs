@@ -468,14 +468,14 @@ namespace ZalvaVex.Core
         {
             try
             {
-                var pi = new Play();
+                var play = new Play();
                 var tmo = new TempoMediaObject(sourceMediaPath)
                 {
                     InPoint = currentTime,
                     OutPoint = -1
                 };
-                pi.Views.Add(tmo);
-                return pi;
+                play.Views.Add(tmo);
+                return play;
 
             }
             catch (Exception)
@@ -490,13 +490,13 @@ namespace ZalvaVex.Core
             {
                 var tmo = new TempoMediaObject(sourceFile) { Camera = "SL", InPoint = 0 };
                 tmo.OutPoint = Core.MediaInfo.MediaInfo.GetDuration(sourceFile);
-                var playList = new Play();
+                var play = new Play();
 
-                playList.PlayNumber = 1;
-                playList.PlayName = System.IO.Path.GetFileNameWithoutExtension(sourceFile) + "." + playList.PlayNumber.ToString("000");
+                play.PlayNumber = 1;
+                play.PlayName = System.IO.Path.GetFileNameWithoutExtension(sourceFile) + "." + play.PlayNumber.ToString("000");
 
-                playList.Views.Add(tmo);
-                return playList;
+                play.Views.Add(tmo);
+                return play;
             }
             catch (Exception)
             {
