@@ -18,6 +18,8 @@ namespace ZalvaVex.Tests
         internal static void Initialize()
         {
             Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
+            // Without it, LocalApplicationData is "" and app data lands in the working folder, where later runs find it.
+            Directory.CreateDirectory(Path.Combine(Root, "home", ".local", "share"));
             TempoSettings.SettingsPath = Path.Combine(Root, "settings", "temposettings.json");
         }
 
